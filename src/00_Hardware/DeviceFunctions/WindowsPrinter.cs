@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using GaldaRex.Gpl;
+using GaldaRex.Model.Messages;
+using GaldaRex.Model.PosFunctionConfig;
+
+namespace GaldaRex.Hardware.DeviceFunctions
+{
+    public class WindowsPrinter : DeviceFunction
+    {
+        public WindowsPrinter(Device parent, PosFunctionEnum posFunction, int index, bool simulation)
+            : base(DeviceFunctionTypeEnum.Printer, parent, posFunction, index, simulation)
+        {
+        }
+
+        protected virtual void Initialize(ref Process process)
+        {
+            process.StartInfo.Verb = "PrintTo";
+            process.StartInfo.Arguments = string.Format("\"{0}\"", Device.ConnectionString);
+        }
+
+        public void Print_FileName(string fileName)
+        {
+            Thread printThread = new Thread(PrintThreadProc);
+            printThread.Start(fileName);
+            printThread.Join();
+        }
+
+        private void PrintThreadProc(object o)
+        {
+            string fileName = o.ToString();
+            Process printProcess = new Process();
+
+            printProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            printProcess.StartInfo.CreateNoWindow = true;
+
+            printProcess.StartInfo.FileName = fileName;
+            Initialize(ref printProcess);
+
+            printProcess.Start();
+
+            if(!printProcess.WaitForExit(5000))
+            {
+                // Probably software is waiting for user input like a save dialog. We will kill it if it is adobe reader
+                if (fileName.EndsWith(".pdf"))
+                {
+                    Process process = Process.GetProcesses().Where(x => x.ProcessName.ToLower().StartsWith("acrord32")).OrderByDescending(x => x.StartTime).FirstOrDefault();
+
+                    if (process != null)
+                    {
+                        process.Kill();
+                    }
+                }
+            }
+
+        }
+
+        public void Print(byte[] data, string filename)
+        {
+            new MessageSerializer();
+
+            string fileName = Path.Combine(FileSystemHelper.GetTempFolder("GaldaRex10"), filename);
+
+            if (!Directory.Exists(fileName.Substring(0, fileName.LastIndexOf('\\'))))
+            {
+                Directory.CreateDirectory(fileName.Substring(0, fileName.LastIndexOf('\\')));
+            }
+            if (File.Exists(fileName))
+            {
+                File.Delete(fileName);
+            }
+
+            using (FileStream fileStream = new FileStream(fileName, FileMode.Create))
+            {
+                fileStream.Write(data, 0, data.Length);
+
+                fileStream.Close();
+            }
+
+            this.Print_FileName(fileName);
+        }
+    }
+}

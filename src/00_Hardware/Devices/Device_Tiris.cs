@@ -1,0 +1,44 @@
+using System;
+using GaldaRex.Model.PosFunctionConfig;
+using GaldaRex.Gpl.Logging;
+using GaldaRex.Hardware.Devices.DeviceProtocols;
+using GaldaRex.Hardware.DataPorts;
+using GaldaRex.Hardware.DeviceFunctions;
+using System.IO.Ports;
+
+namespace GaldaRex.Hardware.Devices
+{
+    [DeviceFunctionAttribute(DeviceFunctionTypeEnum.IdentificationReader, DeviceTypeEnum.TiriS2000M, 1, 0)]
+    public class Device_Tiris : Device
+    {
+        public Device_Tiris(string connectionString)
+            : base(connectionString)
+        {
+            InitDataPort(null, new DataPort.DataPortSettings()
+            {
+                Baudrate = 9600,
+                DataBits = 8,
+                Parity = Parity.None,
+                StopBits = StopBits.One,
+                FlowControl = false
+            });
+
+            DeviceSettings deviceSettings = new DeviceSettings();
+
+            deviceSettings.DetectPresenceCmd = new byte[] { 0x20 };
+            
+            deviceSettings.PollTopTransponderCmd = new byte[] { 0x20 };
+
+            this.InitDeviceCommands(deviceSettings);
+        }
+
+        protected override DeviceFunction OnCreateDeviceFunction(PosFunctionEnum posFunction, DeviceFunctionTypeEnum type, int index, bool simulation)
+        {
+            if (type != DeviceFunctionTypeEnum.IdentificationReader)
+            {
+                throw new ArgumentException(string.Format("Invalid value of argument 'type': {0}", type));
+            }
+            return new IdentificationReader_Tiris(this, posFunction, 0, simulation);
+        }
+    }
+}

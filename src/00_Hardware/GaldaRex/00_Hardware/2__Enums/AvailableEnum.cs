@@ -1,0 +1,13 @@
+namespace GaldaRex.Hardware
+{
+    public enum AvailableEnum
+    {
+        Undefined,
+        Available,
+        NotConnected,
+        NoInitResponse,
+        NotPresent,
+        ReceiptPrinter_PaperEmpty,
+        ReceiptPrinter_LidOpen
+    }
+}

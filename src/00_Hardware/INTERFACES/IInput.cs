@@ -1,0 +1,16 @@
+namespace GaldaRex.Hardware.Interfaces
+{
+    using DeviceFunctions;
+    using DeviceResults;
+
+    /// <summary>
+    /// A sensor within a device or module
+    /// </summary>
+    internal interface IInput
+    {
+        bool Get();
+        void Set(bool newValue);
+
+        event Input.InputChangedEventDelegate InputChanged;
+    }
+}

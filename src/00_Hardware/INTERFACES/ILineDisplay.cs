@@ -1,0 +1,10 @@
+namespace GaldaRex.Hardware.Interfaces
+{
+    using DeviceFunctions;
+    using DeviceResults;
+
+    internal interface ILineDisplay
+    {
+        void Show(LineDisplay.Content content);
+    }
+}

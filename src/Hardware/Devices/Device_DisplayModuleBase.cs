@@ -1,0 +1,38 @@
+using System.Xml.Serialization;
+using System.Timers;
+using GaldaRex.Gpl.Helpers;
+using GaldaRex.Gpl.Logging;
+using GaldaRex.Gpl.GplIO;
+using GaldaRex.Hardware.DataPorts;
+using GaldaRex.PosGeneric;
+using System.Net.NetworkInformation;
+using GaldaRex.Hardware.DeviceFunctions;
+using GaldaRex.Model;
+using GaldaRex.Model.Commands;
+using GaldaRex.Model.PosFunctionConfig;
+using System.Security.Cryptography;
+using GaldaRex.Gpl.Helpers.Serialization;
+using GaldaRex.Model.DeviceConfigs;
+
+namespace GaldaRex.Hardware.Devices
+{
+    public abstract class Device_DisplayModuleBase : Device
+    {
+        public Device_DisplayModuleBase(string connectionString) :
+            base(connectionString)
+        {
+        }
+
+        protected override bool _Init()
+        {
+            Send(new byte[] { 0xFF, 0x11, 0x32 });
+            return true;
+        }
+
+        public override bool CheckMessageForInit(byte[] e)
+        {
+            return (e.Length >= 3 && e[1] == 0x13);
+        }
+    }
+
+}
