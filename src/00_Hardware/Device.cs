@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using GaldaRex.Model;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 using GaldaRex.Gpl;
 using GaldaRex.Gpl.Logging;
 using GaldaRex.Hardware.DeviceFunctions;

@@ -43,8 +43,18 @@ namespace GaldaRex.Hardware
                 {PosFunctionConfig.PosFunctionEnum.CarrierBoard, PosFunctionConfig.DeviceFunctionTypeEnum.Communicator},
                 {PosFunctionConfig.PosFunctionEnum.DispenseBezel, PosFunctionConfig.DeviceFunctionTypeEnum.DispenseBezel},
                 {PosFunctionConfig.PosFunctionEnum.MoneyChanger, PosFunctionConfig.DeviceFunctionTypeEnum.MoneyChanger},
-                {PosFunctionConfig.PosFunctionEnum.PaymentTerminal, PosFunctionConfig.DeviceFunctionTypeEnum.RFIDCard},
-                {PosFunctionConfig.PosFunctionEnum.Extension, PosFunctionConfig.DeviceFunctionTypeEnum.Extension}
+                {PosFunctionConfig.PosFunctionEnum.PaymentTerminal, PosFunctionConfig.DeviceFunctionTypeEnum.PaymentUnit},
+                {PosFunctionConfig.PosFunctionEnum.Extension, PosFunctionConfig.DeviceFunctionTypeEnum.Extension},
+                {PosFunctionConfig.PosFunctionEnum.LineDisplay, PosFunctionConfig.DeviceFunctionTypeEnum.LineDisplay},
+                {PosFunctionConfig.PosFunctionEnum.CashDrawer, PosFunctionConfig.DeviceFunctionTypeEnum.CashDrawer},
+                {PosFunctionConfig.PosFunctionEnum.ReceiptPrinter_Comment, PosFunctionConfig.DeviceFunctionTypeEnum.ReceiptPrinter},
+                {PosFunctionConfig.PosFunctionEnum.ReceiptPrinter_Fiscal, PosFunctionConfig.DeviceFunctionTypeEnum.ReceiptPrinter},
+                {PosFunctionConfig.PosFunctionEnum.ReceiptPrinter_NonFiscal, PosFunctionConfig.DeviceFunctionTypeEnum.ReceiptPrinter},
+                {PosFunctionConfig.PosFunctionEnum.ReceiptPrinter_Kitchen, PosFunctionConfig.DeviceFunctionTypeEnum.ReceiptPrinter},
+                {PosFunctionConfig.PosFunctionEnum.Receiptprinter, PosFunctionConfig.DeviceFunctionTypeEnum.ReceiptPrinter},
+                {PosFunctionConfig.PosFunctionEnum.ProductDispenser, PosFunctionConfig.DeviceFunctionTypeEnum.ReceiptPrinter},
+                {PosFunctionConfig.PosFunctionEnum.PowerDispenserFueling, PosFunctionConfig.DeviceFunctionTypeEnum.ReceiptPrinter},
+                {PosFunctionConfig.PosFunctionEnum.LabelPrinter, PosFunctionConfig.DeviceFunctionTypeEnum.ReceiptPrinter}
             };
 
         /// <summary>

@@ -1,7 +1,8 @@
 using System;
 
 using GaldaRex.Gpl.Logging;
-using GaldaRex.Model.PosFunctionConfig;
+using GaldaRex.Model;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {
@@ -233,6 +234,10 @@ namespace GaldaRex.Hardware.DeviceFunctions
         public void SwallowMaintenance(bool newValue)
         {
             this._SwallowMaintenance(newValue);
+        }
+
+        protected virtual void _SwallowMaintenance(bool newValue)
+        {
         }
 
         protected void NotifyIdentificationRead(IdentificationReader identificationReader, string identification, IdentificationReaderTypeEnum type = IdentificationReaderTypeEnum.Undefined)

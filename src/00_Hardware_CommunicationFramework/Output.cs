@@ -1,6 +1,7 @@
 using System;
 using GaldaRex.Gpl;
-using GaldaRex.Model.PosFunctionConfig;
+using GaldaRex.Model;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {
@@ -50,5 +51,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
         }
 
         #endregion
+
+        protected abstract void _SetOutput(bool newValue);
     }
 }

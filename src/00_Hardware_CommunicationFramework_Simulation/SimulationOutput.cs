@@ -1,4 +1,5 @@
-using GaldaRex.Model.PosFunctionConfig;
+using GaldaRex.Model;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {

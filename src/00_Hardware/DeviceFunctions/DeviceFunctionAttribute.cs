@@ -1,5 +1,5 @@
 using System;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {

@@ -1,6 +1,6 @@
 using System.Text;
 using System.Text.RegularExpressions;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {

@@ -3,7 +3,7 @@ using System.Text;
 using System.Threading;
 using GaldaRex.Gpl.Logging;
 using GaldaRex.Model;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {

@@ -1,7 +1,7 @@
 using System.Drawing;
 using System.Windows.Forms;
 using AForge.Video.DirectShow;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {

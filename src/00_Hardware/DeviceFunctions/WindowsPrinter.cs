@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using GaldaRex.Gpl;
 using GaldaRex.Model.Messages;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {
@@ -64,9 +64,9 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
             string fileName = Path.Combine(FileSystemHelper.GetTempFolder("GaldaRex10"), filename);
 
-            if (!Directory.Exists(fileName.Substring(0, fileName.LastIndexOf('\\'))))
+            if (!Directory.Exists(Path.GetDirectoryName(fileName)))
             {
-                Directory.CreateDirectory(fileName.Substring(0, fileName.LastIndexOf('\\')));
+                Directory.CreateDirectory(Path.GetDirectoryName(fileName));
             }
             if (File.Exists(fileName))
             {

@@ -1,6 +1,6 @@
 using System;
 using System.IO.Ports;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 using GaldaRex.Gpl.Logging;
 using GaldaRex.Hardware.Devices.DeviceProtocols;
 using GaldaRex.Hardware.DataPorts;

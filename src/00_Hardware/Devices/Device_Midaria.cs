@@ -1,12 +1,11 @@
 using System;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 using GaldaRex.Gpl.Logging;
 using GaldaRex.Hardware.Devices.DeviceProtocols;
 using GaldaRex.Hardware.DataPorts;
 using GaldaRex.Hardware.DeviceFunctions;
 
 using GaldaRex.Gpl;
-using GaldaRex.Model.Interfaces;
 using System.IO.Ports;
 
 namespace GaldaRex.Hardware.Devices

@@ -1,6 +1,6 @@
 using System;
 
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 using GaldaRex.Hardware.Devices.DeviceProtocols;
 using GaldaRex.Hardware.DataPorts;
 using GaldaRex.Hardware.DeviceFunctions;

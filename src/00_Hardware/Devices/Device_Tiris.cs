@@ -1,5 +1,5 @@
 using System;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 using GaldaRex.Gpl.Logging;
 using GaldaRex.Hardware.Devices.DeviceProtocols;
 using GaldaRex.Hardware.DataPorts;

@@ -1,4 +1,4 @@
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 using GaldaRex.Gpl.Logging;
 using GaldaRex.Hardware.Devices.DeviceProtocols;
 using GaldaRex.Hardware.DataPorts;

@@ -1,4 +1,4 @@
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 using GaldaRex.Hardware.DeviceFunctions;
 using System.Net.Sockets;
 using GaldaRex.Gpl.Logging;

@@ -1,7 +1,6 @@
 namespace GaldaRex.Hardware.Interfaces
 {
     using DeviceFunctions;
-    using DeviceResults;
 
     /// <summary>
     /// A sensor within a device or module

@@ -1,7 +1,6 @@
 namespace GaldaRex.Hardware.Interfaces
 {
     using DeviceFunctions;
-    using DeviceResults;
 
     internal interface ILineDisplay
     {

@@ -1,7 +1,6 @@
 namespace GaldaRex.Hardware.Interfaces
 {
     using DeviceFunctions;
-    using DeviceResults;
 
     /// <summary>
     /// Digital output interface which can be set on or off

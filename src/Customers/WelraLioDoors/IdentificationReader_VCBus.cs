@@ -1,6 +1,6 @@
 using GaldaRex.Gpl;
 using GaldaRex.Hardware.Devices;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 using static GaldaRex.Hardware.DeviceFunctions.IdentificationReader;
 
 namespace GaldaRex.Hardware.DeviceFunctions

@@ -2,7 +2,8 @@ using System.Threading;
 using System.Windows.Forms;
 
 using GaldaRex.Hardware.DeviceFunctions.Simulation.Controls;
-using GaldaRex.Model.PosFunctionConfig;
+using GaldaRex.Model;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {

@@ -1,7 +1,8 @@
 using System.Threading;
 using System.Windows.Forms;
 using GaldaRex.Hardware.DeviceFunctions.SimulationControls;
-using GaldaRex.Model.PosFunctionConfig;
+using GaldaRex.Model;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {

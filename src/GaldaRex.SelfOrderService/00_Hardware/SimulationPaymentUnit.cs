@@ -5,7 +5,7 @@ using GaldaRex.Gpl;
 using GaldaRex.Hardware.Devices;
 using GaldaRex.Hardware.DeviceFunctions.SimulationControls;
 using GaldaRex.Model;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {

@@ -5,7 +5,8 @@ using System.Windows.Forms;
 
 using GaldaRex.Gpl;
 using GaldaRex.Hardware.DeviceFunctions.SimulationControls;
-using GaldaRex.Model.PosFunctionConfig;
+using GaldaRex.Model;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {

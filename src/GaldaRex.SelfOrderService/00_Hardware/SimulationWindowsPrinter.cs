@@ -1,5 +1,6 @@
 using GaldaRex.Hardware.DeviceFunctions;
-using GaldaRex.Model.PosFunctionConfig;
+using GaldaRex.Model;
+using static GaldaRex.Model.PosFunctionConfig;
 using System.Diagnostics;
 
 namespace GaldaRex.Hardware.DeviceFunctions

@@ -1,18 +1,12 @@
 using System.Xml.Serialization;
 using System.Timers;
-using GaldaRex.Gpl.Helpers;
 using GaldaRex.Gpl.Logging;
-using GaldaRex.Gpl.GplIO;
 using GaldaRex.Hardware.DataPorts;
-using GaldaRex.PosGeneric;
 using System.Net.NetworkInformation;
 using GaldaRex.Hardware.DeviceFunctions;
 using GaldaRex.Model;
-using GaldaRex.Model.Commands;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 using System.Security.Cryptography;
-using GaldaRex.Gpl.Helpers.Serialization;
-using GaldaRex.Model.DeviceConfigs;
 
 namespace GaldaRex.Hardware.Devices
 {

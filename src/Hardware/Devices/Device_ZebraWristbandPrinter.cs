@@ -2,16 +2,10 @@ using System;
 using System.Xml.Serialization;
 using System.Timers;
 using System.ServiceModel;
-using GaldaRex.Gpl.Helpers;
 using GaldaRex.Gpl.Logging;
 using GaldaRex.Hardware.DeviceFunctions;
-using GaldaRex.Gpl.Architecture.Properties;
-using GaldaRex.PosGeneric;
-using GaldaRex.Model.Commands;
 using GaldaRex.Model;
-using GaldaRex.Model.DeviceConfigs;
-using GaldaRex.Gpl.Helpers.Printing;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 using Zebra.Sdk.Comm;
 using Zebra.Sdk.Printer.Discovery;
 

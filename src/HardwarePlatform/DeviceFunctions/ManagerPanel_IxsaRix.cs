@@ -3,7 +3,7 @@ using System.Text;
 using GaldaRex.Gpl.Logging;
 using GaldaRex.Hardware.Devices;
 using GaldaRex.Model;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {

@@ -5,7 +5,7 @@ using System.Threading;
 using GaldaRex.Gpl;
 using GaldaRex.Gpl.Barcode;
 using GaldaRex.Model;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 using GaldaRex.Gpl.Logging;
 
 namespace GaldaRex.Hardware.DeviceFunctions

@@ -1,5 +1,6 @@
 using GaldaRex.Model;
-using GaldaRex.Model.PosFunctionConfig;
+using Extensions = GaldaRex.Model.Extensions;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {

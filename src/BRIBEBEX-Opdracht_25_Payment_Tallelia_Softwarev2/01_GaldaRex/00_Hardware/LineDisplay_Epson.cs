@@ -4,7 +4,8 @@ using System.Linq;
 using GaldaRex.Gpl;
 using GaldaRex.Gpl.Logging;
 using GaldaRex.Hardware.Devices;
-using GaldaRex.Model.PosFunctionConfig;
+using GaldaRex.Model;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {

@@ -1,8 +1,7 @@
 using GaldaRex.Gpl.Logging;
 using GaldaRex.Hardware.DataPorts;
-using GaldaRex.Hardware.Devices.ChipLock;
 using GaldaRex.Hardware.DeviceFunctions;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 using GaldaRex.Hardware.Devices.DeviceProtocols;
 
 namespace GaldaRex.Hardware.Devices

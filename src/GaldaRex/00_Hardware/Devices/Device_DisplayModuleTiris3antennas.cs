@@ -2,9 +2,8 @@ using System.IO.Ports;
 using GaldaRex.Gpl.Logging;
 using GaldaRex.Hardware.DataPorts;
 using GaldaRex.Hardware.DeviceFunctions;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 using GaldaRex.Hardware.Devices.DeviceProtocols;
-using GaldaRex.Hardware.Devices.DeviceProtocols.Implementation;
 
 namespace GaldaRex.Hardware.Devices
     {

@@ -1,12 +1,10 @@
 using System;
 
-using GaldaRex.Gpl.Interfaces;
 using GaldaRex.Gpl.Logging;
-using GaldaRex.Hardware.CemVendingHardware;
 using GaldaRex.Hardware.DataPorts;
 using GaldaRex.Hardware.DeviceFunctions;
 using GaldaRex.Model;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 using System.ServiceModel;
 using GaldaRex.Hardware.Devices.DeviceProtocols;
 

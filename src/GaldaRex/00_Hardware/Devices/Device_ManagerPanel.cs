@@ -1,15 +1,11 @@
 using System;
 
-using GaldaRex.Gpl.Interfaces;
 using GaldaRex.Gpl.Logging;
-using GaldaRex.Gpl.DataPortConversion.MasterMonitoring;
-using GaldaRex.Hardware.CemVendingHardware;
 using GaldaRex.Hardware.DataPorts;
 using GaldaRex.Hardware.DeviceFunctions;
 using GaldaRex.Model;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 using GaldaRex.Hardware.Devices.DeviceProtocols;
-using GaldaRex.Hardware.Devices.DeviceProtocols.Implementation;
 
 namespace GaldaRex.Hardware.Devices
     {

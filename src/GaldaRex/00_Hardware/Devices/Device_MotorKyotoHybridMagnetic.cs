@@ -3,9 +3,8 @@ using System;
 using GaldaRex.Gpl.Logging;
 using GaldaRex.Hardware.DataPorts;
 using GaldaRex.Hardware.DeviceFunctions;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 using GaldaRex.Hardware.Devices.DeviceProtocols;
-using GaldaRex.Hardware.Devices.DeviceProtocols.Implementation;
 
 namespace GaldaRex.Hardware.Devices
     {

@@ -1,4 +1,4 @@
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 using GaldaRex.Gpl.Webcam;
 using System.Drawing;
 using GaldaRex.Gpl.Logging;

@@ -4,7 +4,7 @@ using GaldaRex.Gpl.Logging;
 using GaldaRex.Gpl;
 using GaldaRex.Model;
 using GaldaRex.Model.Extensions;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {

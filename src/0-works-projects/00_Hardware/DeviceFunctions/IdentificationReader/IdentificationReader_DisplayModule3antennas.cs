@@ -1,6 +1,6 @@
 using GaldaRex.Gpl.Logging;
 using GaldaRex.Hardware.Devices;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {

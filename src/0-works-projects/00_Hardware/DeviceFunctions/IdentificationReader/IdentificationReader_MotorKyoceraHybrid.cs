@@ -1,6 +1,6 @@
 using GaldaRex.Gpl.Logging;
 using GaldaRex.Hardware.Devices;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {
@@ -21,6 +21,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
       const byte tagLen = 8;
       for (var i = 1; i <= 8 + tagLen; i++)
         tag += ((char)e[i]).ToString();
+      NotifyIdentificationRead(this, tag);
     }
     #endregion
   }

@@ -1,5 +1,5 @@
 using GaldaRex.Hardware.Devices;
-using GaldaRex.Model.PosFunctionConfig;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions
 {

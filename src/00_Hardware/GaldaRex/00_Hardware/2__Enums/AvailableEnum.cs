@@ -3,6 +3,7 @@ namespace GaldaRex.Hardware
     public enum AvailableEnum
     {
         Undefined,
+        Unknown = Undefined,
         Available,
         NotConnected,
         NoInitResponse,

@@ -73,6 +73,11 @@ namespace GaldaRex.Hardware
         /// </summary>
         LockActivated,
         SetLed,
-        LedSet
+        LedSet,
+        CMD_IP_SET_OUTPUTS,
+        CMD_IP_RESET_OUTPUTS,
+
+        CMD_IP_SET_SPEC_LED = SetLed,
+        CMD_IP_SET_DISPLAY_TEXT = SetDisplayText
     }
 }

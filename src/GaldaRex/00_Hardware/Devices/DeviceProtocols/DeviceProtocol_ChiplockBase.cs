@@ -1,15 +1,11 @@
 using System;
 using System.Linq;
-using GaldaRex.Gpl.Extensions;
 using GaldaRex.Gpl.Logging;
-using GaldaRex.Hardware.CemVendingHardware;
 using GaldaRex.Hardware.DataPorts;
 using GaldaRex.Hardware.Devices.DeviceProtocols;
-using GaldaRex.Hardware.Devices.DeviceProtocols.Implementation;
 using GaldaRex.Hardware.DeviceFunctions;
 using GaldaRex.Model;
-using GaldaRex.Model.PosFunctionConfig;
-using GaldaRex.Hardware.Devices.ChipLock;
+using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.Devices
     {

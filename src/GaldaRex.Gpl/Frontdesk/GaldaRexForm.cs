@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace GaldaRex.Gpl.Frontdesk
+{
+    public class GaldaRexForm : Form
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace GaldaRex.Model.Messages
+{
+    public class MessageSerializer
+    {
+    }
+}
