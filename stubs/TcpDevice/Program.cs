@@ -1,4 +1,4 @@
-// Stand-in for serial/TCP devices: a TCP server on 127.0.0.1:<port> that prints the bytes it receives in hex, sends the hex lines typed on standard input and answers a received byte sequence by the rules --answer <hex>=<hex>.
+// Stand-in for serial/TCP devices: a TCP server on 127.0.0.1:<port> that prints the bytes it receives in hex, sends the hex lines typed on standard input and answers a received byte sequence by the rules --answer <hex>=<hex> or the lines <hex>=<hex> typed on standard input (the latest rule goes first).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,8 +18,7 @@ namespace TcpDevice
         {
             for (int i = 1; i + 1 < args.Length; i += 2)
             {
-                var rule = args[i + 1].Split('=');
-                Answers.Add(new KeyValuePair<byte[], byte[]>(FromHex(rule[0]), FromHex(rule[1])));
+                AddAnswer(args[i + 1]);
             }
             var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
             listener.Start();
@@ -35,6 +34,11 @@ namespace TcpDevice
             string line;
             while ((line = Console.ReadLine()) != null)
             {
+                if (line.Contains("="))
+                {
+                    AddAnswer(line);
+                    continue;
+                }
                 lock (Clients)
                 {
                     Clients.ForEach(c => Write(c, FromHex(line)));
@@ -52,6 +56,7 @@ namespace TcpDevice
             }
             Console.WriteLine("connected");
             var buffer = new byte[4096];
+            var received = new List<byte>();
             int count;
             try
             {
@@ -59,14 +64,21 @@ namespace TcpDevice
                 {
                     var data = buffer.Take(count).ToArray();
                     Console.WriteLine("< {0}  |{1}|", ToHex(data), new string(data.Select(b => b >= 0x20 && b < 0x7F ? (char)b : '.').ToArray()));
-                    for (int i = 0; i < count; i++)
+                    received.AddRange(data);
+                    lock (Answers)
                     {
-                        var answer = Answers.FirstOrDefault(a => data.Skip(i).Take(a.Key.Length).SequenceEqual(a.Key));
-                        if (answer.Key != null)
+                        int answered = 0;
+                        for (int i = 0; i < received.Count; i++)
                         {
-                            Write(stream, answer.Value);
-                            i += answer.Key.Length - 1;
+                            var answer = Answers.FirstOrDefault(a => received.Skip(i).Take(a.Key.Length).SequenceEqual(a.Key));
+                            if (answer.Key != null)
+                            {
+                                Write(stream, answer.Value);
+                                i += answer.Key.Length - 1;
+                                answered = i + 1;
+                            }
                         }
+                        received.RemoveRange(0, Math.Max(answered, received.Count - Answers.Select(a => a.Key.Length).DefaultIfEmpty(1).Max() + 1));
                     }
                 }
             }
@@ -78,6 +90,14 @@ namespace TcpDevice
                 Clients.Remove(stream);
             }
             Console.WriteLine("disconnected");
+        }
+
+        private static void AddAnswer(string rule)
+        {
+            lock (Answers)
+            {
+                Answers.Insert(0, new KeyValuePair<byte[], byte[]>(FromHex(rule.Split('=')[0]), FromHex(rule.Split('=')[1])));
+            }
         }
 
         private static void Write(NetworkStream stream, byte[] data)

@@ -38,7 +38,7 @@ namespace Zebra.Sdk.Comm
         {
             try
             {
-                _stream = new FileStream(_address, FileMode.Append, FileAccess.Write);
+                _stream = new FileStream(_address, FileMode.Create, FileAccess.Write);
             }
             catch (Exception ex)
             {

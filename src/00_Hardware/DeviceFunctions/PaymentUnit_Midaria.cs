@@ -3,6 +3,7 @@ using System.Text;
 using System.Threading;
 using GaldaRex.Gpl.Logging;
 using GaldaRex.Model;
+using Common = GaldaRex.Model.Common;
 using static GaldaRex.Model.PosFunctionConfig;
 
 namespace GaldaRex.Hardware.DeviceFunctions

@@ -39,6 +39,11 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
             printProcess.StartInfo.FileName = fileName;
             Initialize(ref printProcess);
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                printProcess.StartInfo.Arguments = string.Format("\"{0}\" {1}", fileName, printProcess.StartInfo.Arguments);
+                printProcess.StartInfo.FileName = "xdg-open";
+            }
 
             printProcess.Start();
 

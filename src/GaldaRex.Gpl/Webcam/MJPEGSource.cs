@@ -72,7 +72,7 @@ namespace GaldaRex.Gpl.Webcam
             }
             catch (Exception ex)
             {
-                DebugLog.LogError(ex, "MJPEGSource " + VideoSource);
+                DebugLog.LogInfo("MJPEGSource " + VideoSource + " ended: " + ex.Message);
             }
         }
 

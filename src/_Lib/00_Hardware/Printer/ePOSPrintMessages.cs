@@ -1,10 +1,13 @@
 [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.epson-pos.com/schemas/2011/03/epos-print")]
+[System.Runtime.Serialization.DataContractAttribute(Namespace="http://www.epson-pos.com/schemas/2011/03/epos-print")]
 public partial class parameter {
     
     [System.Xml.Serialization.XmlElementAttribute(Order=0)]
+    [System.Runtime.Serialization.DataMemberAttribute(Order=0)]
     public string devid { get; set; }
     
     [System.Xml.Serialization.XmlElementAttribute(Order=1)]
+    [System.Runtime.Serialization.DataMemberAttribute(Order=1)]
     public string timeout { get; set; }
 }
 
@@ -102,6 +105,7 @@ public partial class sendRequest {
     public parameter parameter;
     
     [System.ServiceModel.MessageBodyMemberAttribute(Name="epos-print", Namespace="http://www.epson-pos.com/schemas/2011/03/epos-print", Order=0)]
+    [System.Xml.Serialization.XmlElementAttribute(Namespace="http://www.epson-pos.com/schemas/2011/03/epos-print")]
     public eposprint eposprint;
 }
 
@@ -112,6 +116,7 @@ public partial class sendResponse {
     public parameter parameter;
     
     [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://www.epson-pos.com/schemas/2011/03/epos-print", Order=0)]
+    [System.Xml.Serialization.XmlElementAttribute(Namespace="http://www.epson-pos.com/schemas/2011/03/epos-print")]
     public response response;
 }
 

@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GaldaRex.Hardware.Tests
+{
+    /// <summary>A device played on a loopback TCP port: takes the library's connection, keeps what it receives,
+    /// answers byte sequences by rules and sends on demand.</summary>
+    public sealed class TcpPeer : IDisposable
+    {
+        private static int _nextDeviceId = 1000;
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly List<byte> _received = new List<byte>();
+        private readonly List<KeyValuePair<byte[], byte[]>> _answers = new List<KeyValuePair<byte[], byte[]>>();
+        private readonly ManualResetEventSlim _connected = new ManualResetEventSlim();
+        private int _answeredUpTo;
+        private TcpClient _client;
+
+        public TcpPeer()
+        {
+            _listener.Start();
+            new Thread(Run) { IsBackground = true }.Start();
+        }
+
+        public static int NewDeviceId()
+        {
+            return Interlocked.Increment(ref _nextDeviceId);
+        }
+
+        public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
+
+        public string ConnectionString { get { return "127.0.0.1:" + Port; } }
+
+        public byte[] Received
+        {
+            get { lock (_received) return _received.ToArray(); }
+        }
+
+        /// <summary>Each time request arrives, answer is sent back.</summary>
+        public void Answer(byte[] request, byte[] answer)
+        {
+            lock (_received) _answers.Add(new KeyValuePair<byte[], byte[]>(request, answer));
+        }
+
+        public void Send(params byte[] data)
+        {
+            Assert.True(_connected.Wait(5000), "the library did not connect");
+            _client.GetStream().Write(data, 0, data.Length);
+        }
+
+        public void Drop()
+        {
+            _client.Close();
+            _connected.Reset();
+        }
+
+        public bool WaitConnected()
+        {
+            return _connected.Wait(5000);
+        }
+
+        public bool WaitReceived(byte[] sequence, int timeout = 5000)
+        {
+            return Wait.Until(() => IndexOf(Received, sequence, 0) >= 0, timeout);
+        }
+
+        public static int IndexOf(byte[] data, byte[] sequence, int start)
+        {
+            for (int i = start; i <= data.Length - sequence.Length; i++)
+            {
+                if (data.Skip(i).Take(sequence.Length).SequenceEqual(sequence))
+                    return i;
+            }
+            return -1;
+        }
+
+        private void Run()
+        {
+            try
+            {
+                while (true)
+                {
+                    _client = _listener.AcceptTcpClient();
+                    _connected.Set();
+                    var stream = _client.GetStream();
+                    var buffer = new byte[4096];
+                    int count;
+                    while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        lock (_received)
+                        {
+                            _received.AddRange(buffer.Take(count));
+                            var data = _received.ToArray();
+                            foreach (var rule in _answers)
+                            {
+                                int at;
+                                while ((at = IndexOf(data, rule.Key, _answeredUpTo)) >= 0)
+                                {
+                                    stream.Write(rule.Value, 0, rule.Value.Length);
+                                    _answeredUpTo = at + rule.Key.Length;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        public void Dispose()
+        {
+            _listener.Stop();
+            if (_client != null)
+                _client.Close();
+        }
+    }
+
+    public static class Wait
+    {
+        public static bool Until(Func<bool> condition, int timeout = 5000)
+        {
+            var end = DateTime.Now.AddMilliseconds(timeout);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                    return false;
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+    }
+}
