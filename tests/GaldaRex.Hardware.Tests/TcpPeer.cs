@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using GaldaRex.Model;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -32,6 +33,8 @@ namespace GaldaRex.Hardware.Tests
         {
             return Interlocked.Increment(ref _nextDeviceId);
         }
+
+        public int Connections { get; private set; }
 
         public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
 
@@ -87,6 +90,7 @@ namespace GaldaRex.Hardware.Tests
                 while (true)
                 {
                     _client = _listener.AcceptTcpClient();
+                    Connections++;
                     _connected.Set();
                     var stream = _client.GetStream();
                     var buffer = new byte[4096];
@@ -120,6 +124,25 @@ namespace GaldaRex.Hardware.Tests
             _listener.Stop();
             if (_client != null)
                 _client.Close();
+        }
+    }
+
+    public static class Devices
+    {
+        /// <summary>Builds a device function through HardwareManager as a host program does, on a new device id.</summary>
+        public static T Init<T>(PosFunctionConfig.DeviceTypeEnum deviceType, PosFunctionConfig.PosFunctionEnum posFunction, string connectionString,
+            bool simulation = false, int index = 0, byte busId = 0) where T : DeviceFunctions.DeviceFunction
+        {
+            return HardwareManager.InitDeviceFunction<T>(new PosFunctionConfig
+            {
+                DeviceId = TcpPeer.NewDeviceId(),
+                DeviceType = deviceType,
+                PosFunction = posFunction,
+                ConnectionString = connectionString,
+                Index = index,
+                SimulationMode = simulation,
+                BusId = busId
+            });
         }
     }
 

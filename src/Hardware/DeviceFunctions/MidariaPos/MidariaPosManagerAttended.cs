@@ -156,7 +156,7 @@ namespace GaldaRex.MidariaPos
                 }
                 catch (Exception ex)
                 {
-                    DebugLog.LogError(ex, "MidariaPosManagerAttended - no answer to " + request.Name + " handled");
+                    DebugLog.LogError(ex, "MidariaPosManagerAttended - answer to " + request.Name + " not handled");
                 }
             }) { IsBackground = true }.Start();
         }
