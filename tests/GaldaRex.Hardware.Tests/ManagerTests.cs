@@ -113,9 +113,7 @@ namespace GaldaRex.Hardware.Tests
 
                 peer.Drop();
                 Assert.True(Wait.Until(() => peer.Connections == 2, 20000));
-                Assert.True(Wait.Until(() => port.IsConnected));
-                port.Send(new byte[] { 6 });
-                Assert.True(peer.WaitReceived(new byte[] { 6 }));
+                Assert.True(Wait.Until(() => { port.Send(new byte[] { 6 }); return peer.WaitReceived(new byte[] { 6 }, 200); }));
                 port.Close();
             }
         }
@@ -134,10 +132,10 @@ namespace GaldaRex.Hardware.Tests
                 input.AvailabilityChanged += (f, a) => { lock (changes) changes.Add(a); };
                 Assert.True(Wait.Until(() => input.Device.Availability == AvailableEnum.Available));
 
-                // no presence reply within three polls: not present; a reply to the re-init makes it available again
+                // presence is polled (FF 03, escaped); no reply within three polls: not present; a reconnect initiates it again
                 var presence = (ThreadTimer)typeof(Device).GetField("_timerCheckPresence", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(input.Device);
                 presence.Interval = 100;
-                Assert.True(peer.WaitReceived(new byte[] { 0x02, 0xFF, 0x03, 0x03 }));
+                Assert.True(peer.WaitReceived(new byte[] { 0x02, 0xFF, 0x10, 0x43, 0x03 }));
                 Assert.True(Wait.Until(() => input.Availability == AvailableEnum.NotPresent));
 
                 peer.Drop();

@@ -59,6 +59,7 @@ namespace GaldaRex.Hardware.Tests
 
         public void Drop()
         {
+            _client.Client.Shutdown(SocketShutdown.Both);
             _client.Close();
             _connected.Reset();
         }
@@ -92,30 +93,40 @@ namespace GaldaRex.Hardware.Tests
                     _client = _listener.AcceptTcpClient();
                     Connections++;
                     _connected.Set();
-                    var stream = _client.GetStream();
-                    var buffer = new byte[4096];
-                    int count;
-                    while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
+                    try
                     {
-                        lock (_received)
-                        {
-                            _received.AddRange(buffer.Take(count));
-                            var data = _received.ToArray();
-                            foreach (var rule in _answers)
-                            {
-                                int at;
-                                while ((at = IndexOf(data, rule.Key, _answeredUpTo)) >= 0)
-                                {
-                                    stream.Write(rule.Value, 0, rule.Value.Length);
-                                    _answeredUpTo = at + rule.Key.Length;
-                                }
-                            }
-                        }
+                        Read(_client.GetStream());
+                    }
+                    catch (Exception)
+                    {
                     }
                 }
             }
             catch (Exception)
             {
+            }
+        }
+
+        private void Read(NetworkStream stream)
+        {
+            var buffer = new byte[4096];
+            int count;
+            while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                lock (_received)
+                {
+                    _received.AddRange(buffer.Take(count));
+                    var data = _received.ToArray();
+                    foreach (var rule in _answers)
+                    {
+                        int at;
+                        while ((at = IndexOf(data, rule.Key, _answeredUpTo)) >= 0)
+                        {
+                            stream.Write(rule.Value, 0, rule.Value.Length);
+                            _answeredUpTo = at + rule.Key.Length;
+                        }
+                    }
+                }
             }
         }
 

@@ -1,4 +1,5 @@
 [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.epson-pos.com/schemas/2011/03/epos-print")]
+// DataContract/DataMember: Mono writes message headers with the DataContractSerializer.
 [System.Runtime.Serialization.DataContractAttribute(Namespace="http://www.epson-pos.com/schemas/2011/03/epos-print")]
 public partial class parameter {
     
@@ -98,6 +99,7 @@ public partial class response {
     }
 }
 
+// XmlElement(Namespace): Mono's XmlSerializer formatter takes the body part's namespace only from it.
 [System.ServiceModel.MessageContractAttribute(IsWrapped=false)]
 public partial class sendRequest {
     
@@ -105,7 +107,7 @@ public partial class sendRequest {
     public parameter parameter;
     
     [System.ServiceModel.MessageBodyMemberAttribute(Name="epos-print", Namespace="http://www.epson-pos.com/schemas/2011/03/epos-print", Order=0)]
-    [System.Xml.Serialization.XmlElementAttribute(Namespace="http://www.epson-pos.com/schemas/2011/03/epos-print")]
+    [System.Xml.Serialization.XmlElementAttribute("epos-print", Namespace="http://www.epson-pos.com/schemas/2011/03/epos-print")]
     public eposprint eposprint;
 }
 
