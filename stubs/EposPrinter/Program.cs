@@ -18,7 +18,7 @@ namespace EposPrinter
             string code = string.Empty;
             if (args.Contains("coveropen"))
             {
-                status |= 0x00002000;
+                status |= 0x00000020;
                 code = "EPTR_COVER_OPEN";
             }
             if (args.Contains("papernearend"))

@@ -75,7 +75,7 @@ public partial class response {
     [System.FlagsAttribute()]
     public enum StatusEnum : uint {
         
-        CoverIsOpen = 0x00002000,
+        CoverIsOpen = 0x00000020,
         
         RollPaperAlmostOut = 0x00020000,
         
