@@ -14,9 +14,10 @@ namespace GaldaRex.Hardware.Example
         private static void Main(string[] args)
         {
             var posFunction = Parse<PosFunctionEnum>(args[1]);
-            if (Option(args, "--function") != null)
+            string functionType = Option(args, "--function");
+            if (functionType != null)
             {
-                HardwareManager.PosFunctionMap[posFunction] = Parse<DeviceFunctionTypeEnum>(Option(args, "--function"));
+                HardwareManager.PosFunctionMap[posFunction] = Parse<DeviceFunctionTypeEnum>(functionType);
             }
             var function = HardwareManager.InitDeviceFunction<DeviceFunction>(1, Parse<DeviceTypeEnum>(args[0]), posFunction, args[2],
                 int.Parse(Option(args, "--index") ?? "0"), args.Contains("--simulation"), DeviceFlankDetectionEnum.FallingAndRising,
@@ -29,7 +30,8 @@ namespace GaldaRex.Hardware.Example
             {
                 try
                 {
-                    Run(function, line.Split(' '), line.Substring(line.Split(' ')[0].Length).Trim());
+                    string[] words = line.Split(' ');
+                    Run(function, words, line.Substring(words[0].Length).Trim());
                 }
                 catch (Exception ex)
                 {
@@ -81,7 +83,8 @@ namespace GaldaRex.Hardware.Example
             {
                 payment.OnPaymentResult += result =>
                 {
-                    Console.WriteLine("payment: {0} {1} {2} {3}", result.PaymentResult, result.Amount, result.Reference, result.FailureReason);
+                    Console.WriteLine("payment: {0} {1} {2} {3}", result.PaymentResult, result.Amount, result.Reference,
+                        result.PaymentResult == PaymentUnit.PaymentResultEnum.Success ? "" : result.FailureReason);
                     return true;
                 };
             }

@@ -38,7 +38,6 @@ namespace GaldaRex.Hardware.Devices.DeviceProtocols
                 {
                     this._isReceiving = true;
                     ClearReceiveBuffer();
-                    this.ReceiveBuffer.Add(b);
                 }
 
                 if (this.ReceiveBuffer.Count > 0x64)
