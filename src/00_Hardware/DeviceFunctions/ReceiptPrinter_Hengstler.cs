@@ -241,7 +241,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
                         {
                             if ((ErrorCode & 0x00000010) == 0x00000010)
                                 Status = ReceiptPrinterStatusEnum.PaperEmpty;
-                            else if ((ErrorCode & 0x80008020) != 0) //Hengstler printer not available or printer chute open
+                            else if ((ErrorCode & 0x80008000) != 0) //Hengstler printer not available or printer chute open
                                 ;//nothing to do
                             else if ((ErrorCode & 0x00000020) == 0x00000020)//Hengstler paper low detected
                                 Status = ReceiptPrinterStatusEnum.PaperLow;

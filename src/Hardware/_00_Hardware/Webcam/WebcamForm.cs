@@ -380,6 +380,8 @@ namespace GaldaRex.Hardware.DeviceFunctions
         pictureBoxCapturedImage.Height = SelectedImage.Height * w / SelectedImage.Width;
         pictureBoxCapturedImage.Top = (h - pictureBoxCapturedImage.Height) / 2;
       }
+      hRes = OrignalImage.Width / (double)pictureBoxCapturedImage.Width;
+      vRes = OrignalImage.Height / (double)pictureBoxCapturedImage.Height;
 
       pictureBoxCapturedImage.SizeMode = PictureBoxSizeMode.StretchImage;
       if (SelectedImage.Height > h || SelectedImage.Width > w)
