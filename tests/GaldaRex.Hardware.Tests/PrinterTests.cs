@@ -40,10 +40,7 @@ namespace GaldaRex.Hardware.Tests
 
             private ReceiptPrinter Start(string status)
             {
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
+                int port = TcpPeer.FreePort();
                 string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EposPrinter.exe");
                 bool mono = Type.GetType("Mono.Runtime") != null;
                 var process = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + port + " " + status)

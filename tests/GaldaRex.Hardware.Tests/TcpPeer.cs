@@ -16,7 +16,8 @@ namespace GaldaRex.Hardware.Tests
     public sealed class TcpPeer : IDisposable
     {
         private static int _nextDeviceId = 1000;
-        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        private static readonly HashSet<int> _usedPorts = new HashSet<int>();
+        private readonly TcpListener _listener = NewListener();
         private readonly List<byte> _received = new List<byte>();
         private readonly List<KeyValuePair<byte[], byte[]>> _answers = new List<KeyValuePair<byte[], byte[]>>();
         private readonly ManualResetEventSlim _connected = new ManualResetEventSlim();
@@ -27,6 +28,35 @@ namespace GaldaRex.Hardware.Tests
         {
             _listener.Start();
             new Thread(Run) { IsBackground = true }.Start();
+        }
+
+        /// <summary>A started loopback listener on a port that no earlier device of this run had: HardwareManager keeps
+        /// every device and refuses a connection string that one of them already uses.</summary>
+        public static TcpListener NewListener()
+        {
+            var refused = new List<TcpListener>();
+            while (true)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                lock (_usedPorts)
+                {
+                    if (_usedPorts.Add(((IPEndPoint)listener.LocalEndpoint).Port))
+                    {
+                        refused.ForEach(l => l.Stop());
+                        return listener;
+                    }
+                }
+                refused.Add(listener);
+            }
+        }
+
+        public static int FreePort()
+        {
+            var listener = NewListener();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public static int NewDeviceId()

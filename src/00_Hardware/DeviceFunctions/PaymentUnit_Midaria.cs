@@ -287,7 +287,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
         {
             StartPaymentResultEnum returnValue = StartPaymentResultEnum.Undefined;
 
-            if (Status == StatusEnum.Idle)
+            if (Status <= StatusEnum.Idle)
             {
                 PaymentRequest request = new PaymentRequest() {Amount = amount};
                 Thread thread = new Thread(_DoPayment);

@@ -113,7 +113,10 @@ namespace GaldaRex.Hardware.Devices.DeviceProtocols
                             _isReceivingState = ReceivingStateEnum.Idle;
                             this.ClearReceiveBuffer();
                         }
-                        commands.Add(new byte[] { b });
+                        if (b != this.Acknowledge && b != this.NegativeAcknowledge) // added once below
+                        {
+                            commands.Add(new byte[] { b });
+                        }
                     }
                 }
                 else if (this._isReceivingState == ReceivingStateEnum.CalculatingLrc)
