@@ -122,10 +122,7 @@ namespace GaldaRex.Hardware.Tests
 
             public Terminal(decimal maxAmount)
             {
-                var listeners = new[] { new TcpListener(IPAddress.Loopback, 0), new TcpListener(IPAddress.Loopback, 0) };
-                foreach (var l in listeners) l.Start();
-                var ports = listeners.Select(l => ((IPEndPoint)l.LocalEndpoint).Port).ToArray();
-                foreach (var l in listeners) l.Stop();
+                var ports = new[] { TcpPeer.FreePort(), TcpPeer.FreePort() };
                 ConnectionString = string.Join(";", ports.Select(p => "127.0.0.1:" + p));
                 string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MidariaPosTerminal.exe");
                 _process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {ports[0]} {ports[1]} {maxAmount} 200")

@@ -49,8 +49,8 @@ namespace GaldaRex.Hardware.Tests
             Assert.Equal(new byte[] { 0x06, 0x15 }, signals);
 
             Assert.Equal(new byte[] { 0x04 }, Assert.Single(protocol.InterpretMessage(new byte[] { 0x04 })));
-            Assert.Equal(new byte[] { 0x06 }, protocol.InterpretMessage(new byte[] { 0x06 }).First());
-            Assert.Equal(new byte[] { 0x15 }, protocol.InterpretMessage(new byte[] { 0x15 }).First());
+            Assert.Equal(new byte[] { 0x06 }, Assert.Single(protocol.InterpretMessage(new byte[] { 0x06 })));
+            Assert.Equal(new byte[] { 0x15 }, Assert.Single(protocol.InterpretMessage(new byte[] { 0x15 })));
         }
 
         [Fact]
