@@ -106,13 +106,14 @@ namespace GaldaRex.Hardware.Tests
                 port.DataReceived += data => { lock (received) received.AddRange(data); };
                 port.Initialize(peer.ConnectionString, null);
                 Assert.True(port.Open(true));
-                port.Send(new byte[] { 1, 2, 3 });
-                Assert.True(peer.WaitReceived(new byte[] { 1, 2, 3 }));
+                // what is sent while the connection is being announced may be dropped, so send until it arrives
+                Assert.True(Wait.Until(() => { port.Send(new byte[] { 1, 2, 3 }); return peer.WaitReceived(new byte[] { 1, 2, 3 }, 200); }));
                 peer.Send(4, 5);
                 Assert.True(Wait.Until(() => { lock (received) return received.Count == 2; }));
 
+                int connections = peer.Connections;
                 peer.Drop();
-                Assert.True(Wait.Until(() => peer.Connections == 2, 20000));
+                Assert.True(Wait.Until(() => peer.Connections > connections, 20000));
                 Assert.True(Wait.Until(() => { port.Send(new byte[] { 6 }); return peer.WaitReceived(new byte[] { 6 }, 200); }));
                 port.Close();
             }

@@ -89,9 +89,10 @@ namespace GaldaRex.Hardware.Tests
 
         public void Drop()
         {
-            _client.Client.Shutdown(SocketShutdown.Both);
-            _client.Close();
+            var client = _client;
             _connected.Reset();
+            client.Client.Shutdown(SocketShutdown.Both);
+            client.Close();
         }
 
         public bool WaitConnected()
