@@ -3,66 +3,66 @@ using System.Threading;
 
 namespace GaldaRex.Gpl
 {
-    /// <summary>A timer that raises Tick every Interval milliseconds on its own background thread while it is enabled.</summary>
+    /// <summary>A timer that raises Tick every Interval milliseconds on a background thread while it is enabled.</summary>
     public class ThreadTimer : IDisposable
     {
-        private readonly AutoResetEvent _changed = new AutoResetEvent(false);
+        private readonly Timer _timer;
         private readonly object _lock = new object();
-        private Thread _thread;
         private int _interval = 100;
         private bool _enabled;
-        private bool _disposed;
 
         public event EventHandler Tick;
+
+        public ThreadTimer()
+        {
+            _timer = new Timer(OnTimer, null, Timeout.Infinite, Timeout.Infinite);
+        }
 
         public int Interval
         {
             get { return _interval; }
-            set
-            {
-                if (_interval != value)
-                {
-                    _interval = value;
-                    _changed.Set();
-                }
-            }
+            set { _interval = value; Restart(); }
         }
 
         public bool Enabled
         {
             get { return _enabled; }
-            set
+            set { _enabled = value; Restart(); }
+        }
+
+        private void Restart()
+        {
+            lock (_lock)
             {
-                lock (_lock)
-                {
-                    if (_enabled == value)
-                        return;
-                    _enabled = value;
-                    if (_thread == null)
-                    {
-                        _thread = new Thread(Run) { IsBackground = true, Name = "ThreadTimer" };
-                        _thread.Start();
-                    }
-                }
-                _changed.Set();
+                if (_enabled)
+                    _timer.Change(_interval, Timeout.Infinite);
+                else
+                    _timer.Change(Timeout.Infinite, Timeout.Infinite);
             }
         }
 
-        private void Run()
+        private void OnTimer(object state)
         {
-            while (!_disposed)
+            if (!_enabled)
+                return;
+            try
             {
-                if (!_enabled)
-                    _changed.WaitOne();
-                else if (!_changed.WaitOne(_interval) && _enabled && !_disposed)
-                    Tick?.Invoke(this, EventArgs.Empty);
+                Tick?.Invoke(this, EventArgs.Empty);
+            }
+            finally
+            {
+                lock (_lock)
+                {
+                    if (_enabled)
+                        _timer.Change(_interval, Timeout.Infinite);
+                }
             }
         }
 
         public void Dispose()
         {
-            _disposed = true;
-            _changed.Set();
+            _enabled = false;
+            _timer.Dispose();
         }
     }
 }
