@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using GaldaRex.Hardware.DeviceFunctions;
 using GaldaRex.Model;
@@ -117,20 +113,13 @@ namespace GaldaRex.Hardware.Tests
         /// approves payments up to maxAmount, each taking 200 ms.</summary>
         private sealed class Terminal : IDisposable
         {
-            private readonly Process _process;
-            private readonly List<string> _output = new List<string>();
+            private readonly StandIn _standIn;
 
             public Terminal(decimal maxAmount)
             {
                 var ports = new[] { TcpPeer.FreePort(), TcpPeer.FreePort() };
                 ConnectionString = string.Join(";", ports.Select(p => "127.0.0.1:" + p));
-                string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MidariaPosTerminal.exe");
-                _process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {ports[0]} {ports[1]} {maxAmount} 200")
-                {
-                    UseShellExecute = false, RedirectStandardOutput = true
-                });
-                _process.OutputDataReceived += (s, e) => { lock (_output) _output.Add(e.Data ?? ""); };
-                _process.BeginOutputReadLine();
+                _standIn = new StandIn("MidariaPosTerminal.exe", $"{ports[0]} {ports[1]} {maxAmount} 200");
                 if (!WaitOutput("Listening"))
                 {
                     Dispose();
@@ -142,13 +131,12 @@ namespace GaldaRex.Hardware.Tests
 
             public bool WaitOutput(string text)
             {
-                return Wait.Until(() => { lock (_output) return _output.Any(l => l.Contains(text)); }, 10000);
+                return _standIn.WaitOutput(text);
             }
 
             public void Dispose()
             {
-                _process.Kill();
-                _process.Dispose();
+                _standIn.Dispose();
             }
         }
 

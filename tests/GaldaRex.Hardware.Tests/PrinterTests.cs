@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using GaldaRex.Gpl;
 using GaldaRex.Hardware.DeviceFunctions;
@@ -23,8 +19,7 @@ namespace GaldaRex.Hardware.Tests
         /// receipt printers, made once for the class as the library asks an ePOS printer for its status only every 5 s. Keeps what they print.</summary>
         public sealed class EposPrinters : IDisposable
         {
-            private readonly List<Process> _processes = new List<Process>();
-            private readonly StringBuilder _output = new StringBuilder();
+            private readonly List<StandIn> _standIns = new List<StandIn>();
 
             public EposPrinters()
             {
@@ -36,28 +31,18 @@ namespace GaldaRex.Hardware.Tests
 
             public ReceiptPrinter CoverOpen { get; }
 
-            public string Output { get { lock (_output) return _output.ToString(); } }
+            public string Output { get { return string.Concat(_standIns.Select(s => s.Output)); } }
 
             private ReceiptPrinter Start(string status)
             {
                 int port = TcpPeer.FreePort();
-                string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EposPrinter.exe");
-                bool mono = Type.GetType("Mono.Runtime") != null;
-                var process = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + port + " " + status)
-                    { UseShellExecute = false, RedirectStandardOutput = true });
-                process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
-                process.BeginOutputReadLine();
-                _processes.Add(process);
+                _standIns.Add(new StandIn("EposPrinter.exe", port + " " + status));
                 return Printer(DeviceTypeEnum.Epson_EPos, "127.0.0.1:" + port);
             }
 
             public void Dispose()
             {
-                foreach (var process in _processes)
-                {
-                    process.Kill();
-                    process.Dispose();
-                }
+                _standIns.ForEach(s => s.Dispose());
             }
         }
 

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using GaldaRex.Model;
 using Xunit;
@@ -166,6 +169,37 @@ namespace GaldaRex.Hardware.Tests
             _listener.Stop();
             if (_client != null)
                 _client.Close();
+        }
+    }
+
+    /// <summary>A stand-in program of stubs/, built next to the tests, in its own mono process; keeps what it prints.</summary>
+    public sealed class StandIn : IDisposable
+    {
+        private readonly Process _process;
+        private readonly StringBuilder _output = new StringBuilder();
+
+        public StandIn(string exe, string arguments)
+        {
+            _process = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + arguments)
+                { UseShellExecute = false, RedirectStandardOutput = true });
+            _process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
+            _process.BeginOutputReadLine();
+        }
+
+        public string Output
+        {
+            get { lock (_output) return _output.ToString(); }
+        }
+
+        public bool WaitOutput(string text)
+        {
+            return Wait.Until(() => Output.Contains(text), 10000);
+        }
+
+        public void Dispose()
+        {
+            _process.Kill();
+            _process.Dispose();
         }
     }
 
