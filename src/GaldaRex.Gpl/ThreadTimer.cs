@@ -27,7 +27,14 @@ namespace GaldaRex.Gpl
         public bool Enabled
         {
             get { return _enabled; }
-            set { _enabled = value; Restart(); }
+            set
+            {
+                if (_enabled != value)
+                {
+                    _enabled = value;
+                    Restart();
+                }
+            }
         }
 
         private void Restart()
