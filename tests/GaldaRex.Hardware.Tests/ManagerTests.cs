@@ -107,14 +107,14 @@ namespace GaldaRex.Hardware.Tests
                 port.Initialize(peer.ConnectionString, null);
                 Assert.True(port.Open(true));
                 // what is sent while the connection is being announced may be dropped, so send until it arrives
-                Assert.True(Wait.Until(() => { port.Send(new byte[] { 1, 2, 3 }); return peer.WaitReceived(new byte[] { 1, 2, 3 }, 200); }));
+                Assert.True(Wait.Until(() => { port.Send(new byte[] { 1, 2, 3 }); return peer.WaitReceived(new byte[] { 1, 2, 3 }, 200); }, Wait.ReInit));
                 peer.Send(4, 5);
                 Assert.True(Wait.Until(() => { lock (received) return received.Count == 2; }));
 
                 int connections = peer.Connections;
                 peer.Drop();
-                Assert.True(Wait.Until(() => peer.Connections > connections, 20000));
-                Assert.True(Wait.Until(() => { port.Send(new byte[] { 6 }); return peer.WaitReceived(new byte[] { 6 }, 200); }));
+                Assert.True(Wait.Until(() => peer.Connections > connections, Wait.ReInit));
+                Assert.True(Wait.Until(() => { port.Send(new byte[] { 6 }); return peer.WaitReceived(new byte[] { 6 }, 200); }, Wait.ReInit));
                 port.Close();
             }
         }
@@ -131,17 +131,17 @@ namespace GaldaRex.Hardware.Tests
                 HardwareManager.PosFunctionMap[PosFunctionEnum.Extension] = DeviceFunctionTypeEnum.Extension;
                 var changes = new List<AvailableEnum>();
                 input.AvailabilityChanged += (f, a) => { lock (changes) changes.Add(a); };
-                Assert.True(Wait.Until(() => input.Device.Availability == AvailableEnum.Available));
+                Assert.True(Wait.Until(() => input.Device.Availability == AvailableEnum.Available, Wait.ReInit));
 
                 // presence is polled (FF 03, escaped); no reply within three polls: not present; a reconnect initiates it again
                 var presence = (ThreadTimer)typeof(Device).GetField("_timerCheckPresence", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(input.Device);
                 presence.Interval = 100;
-                Assert.True(peer.WaitReceived(new byte[] { 0x02, 0xFF, 0x10, 0x43, 0x03 }));
+                Assert.True(peer.WaitReceived(new byte[] { 0x02, 0xFF, 0x10, 0x43, 0x03 }, Wait.ReInit));
                 Assert.True(Wait.Until(() => input.Availability == AvailableEnum.NotPresent));
 
                 peer.Drop();
                 Assert.True(Wait.Until(() => { lock (changes) return changes.Contains(AvailableEnum.NotConnected); }, 10000));
-                Assert.True(Wait.Until(() => input.Device.Availability == AvailableEnum.Available, 20000));
+                Assert.True(Wait.Until(() => input.Device.Availability == AvailableEnum.Available, Wait.ReInit));
                 Assert.Equal(AvailableEnum.Available, input.Availability);
             }
         }

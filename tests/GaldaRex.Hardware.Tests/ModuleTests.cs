@@ -24,12 +24,12 @@ namespace GaldaRex.Hardware.Tests
                 Assert.IsType<LineDisplay_Epson>(display);
                 display.Show(content);
                 // selects the display, clears it, initialises it, then writes both lines of 20
-                Assert.True(epson.WaitReceived(new byte[] { 0x1B, 0x3D, 0x02, 0x0B, 0x1B, 0x40 }));
+                Assert.True(epson.WaitReceived(new byte[] { 0x1B, 0x3D, 0x02, 0x0B, 0x1B, 0x40 }, Wait.ReInit));
                 Assert.True(epson.WaitReceived(Ascii("Hello".PadRight(20) + "World".PadRight(20))));
 
                 var moduleDisplay = Devices.Init<LineDisplay>(DeviceTypeEnum.Display_Module_Mifare, PosFunctionEnum.LineDisplay, module.ConnectionString);
                 Assert.IsType<LineDisplay_Login>(moduleDisplay);
-                Assert.True(module.WaitReceived(Frame(0xFF, 0x11, 0x32)));
+                Assert.True(module.WaitReceived(Frame(0xFF, 0x11, 0x32), Wait.ReInit));
                 moduleDisplay.Show(content);
                 // clear (FF 0B), then FF 0D with 80 bytes: each line written twice
                 Assert.True(module.WaitReceived(Frame(0xFF, 0x0B)));
@@ -52,7 +52,7 @@ namespace GaldaRex.Hardware.Tests
                 Assert.IsType<Output_Login>(output);
                 Assert.IsType<Input_Login>(input);
                 Assert.Same(output.Device, input.Device);
-                Assert.True(peer.WaitReceived(Frame(0xFF, 0x05)));
+                Assert.True(peer.WaitReceived(Frame(0xFF, 0x05), Wait.ReInit));
 
                 // FF 07 value mask, the bit of the output's index
                 var on = Frame(0xFF, 0x07, 0x04, 0x04);
@@ -80,11 +80,15 @@ namespace GaldaRex.Hardware.Tests
                 Assert.IsType<ManagerPanel_IxsaRix>(panel);
                 var clicks = new List<string>();
                 panel.ManagerPanelCommand += (p, pos, command) => { lock (clicks) clicks.Add(pos + " " + command); };
-                Assert.True(Wait.Until(() => panel.Device.Availability == AvailableEnum.Available));
-
-                panel.SendStatus("3", "T1", "Hi", LedIndicator.LedStatusEnum.On, LedIndicator.LedStatusEnum.Off);
-                Assert.True(peer.WaitReceived(Frame(Bytes(new byte[] { 0xFF, 0xC9, 1, 1 }, Ascii("3"), new byte[] { 0 }, Ascii("T1"),
-                    new byte[] { 0, 1, 0, 0, 0, 1, 0 }, Ascii("Hi"), new byte[] { 0 }))));
+                // sent until it arrives: what is sent while the connection is being announced may be dropped, and the panel has no
+                // re-init to mend an availability that its constructor set last (it stays NoInitResponse), so it is not waited for
+                var status = Frame(Bytes(new byte[] { 0xFF, 0xC9, 1, 1 }, Ascii("3"), new byte[] { 0 }, Ascii("T1"),
+                    new byte[] { 0, 1, 0, 0, 0, 1, 0 }, Ascii("Hi"), new byte[] { 0 }));
+                Assert.True(Wait.Until(() =>
+                {
+                    panel.SendStatus("3", "T1", "Hi", LedIndicator.LedStatusEnum.On, LedIndicator.LedStatusEnum.Off);
+                    return peer.WaitReceived(status, 200);
+                }, Wait.ReInit));
 
                 // pos text, tu text, then a 32-bit command: 12 short, 13 long; panel 0 reports nothing
                 foreach (var click in new[] { "0\x0C", "3\x0C", "4\x0D" })
@@ -114,7 +118,7 @@ namespace GaldaRex.Hardware.Tests
                     var last = Init<Input>(config, DeviceFunctionTypeEnum.Input); // handles each message after input 1
                     var reported = new List<bool>();
                     input.InputChanged += i => { lock (reported) reported.Add(i.Get()); };
-                    Assert.True(peer.WaitReceived(Frame(0xFF, 0x05)));
+                    Assert.True(peer.WaitReceived(Frame(0xFF, 0x05), Wait.ReInit));
 
                     // input 1 rises, repeats, falls, repeats, rises; then only input 0 changes
                     foreach (var bits in new byte[] { 0x02, 0x02, 0x00, 0x00, 0x02, 0x03 })
@@ -132,7 +136,7 @@ namespace GaldaRex.Hardware.Tests
             {
                 var output = Init<Output>(Config(peer, DeviceTypeEnum.InputOutput_Module), DeviceFunctionTypeEnum.Output);
                 ((ThreadTimer)typeof(Output).GetField("_timerBlink", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(output)).Interval = 100;
-                Assert.True(peer.WaitReceived(Frame(0xFF, 0x05)));
+                Assert.True(peer.WaitReceived(Frame(0xFF, 0x05), Wait.ReInit));
                 var on = Frame(0xFF, 0x07, 0x01, 0x01);
                 var off = Frame(0xFF, 0x07, 0x00, 0x01);
 

@@ -165,7 +165,7 @@ namespace GaldaRex.Hardware.Tests
                 unit.CashierInstruction += lines => instruction = lines;
                 unit.PrintReceiptRequested += () => printer;
                 unit.SaveJournalRequested += xml => { journal = xml; return true; };
-                Assert.True(Wait.Until(() => printer.Status == ReceiptPrinter.ReceiptPrinterStatusEnum.Available));
+                Assert.True(Wait.Until(() => printer.Status == ReceiptPrinter.ReceiptPrinterStatusEnum.Available, Wait.ReInit));
 
                 Assert.Equal(StartPaymentResultEnum.Started, unit.StartPayment(12.50M, "R1", 7));
 

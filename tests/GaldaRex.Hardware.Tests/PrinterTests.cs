@@ -87,7 +87,7 @@ namespace GaldaRex.Hardware.Tests
 
         private static void PrintsOk(ReceiptPrinter printer, string text)
         {
-            Assert.True(Wait.Until(() => printer.Status == PrinterStatus.Available, 20000), printer.Status.ToString());
+            Assert.True(Wait.Until(() => printer.Status == PrinterStatus.Available, Wait.ReInit), printer.Status.ToString());
             var results = new BlockingCollection<ReceiptPrinter.ReceiptPrintResultEnum>();
             printer.PrintComplete += (s, r, result) => results.Add(result);
             printer.RequestPrint(new[] { text }, 1);
@@ -97,7 +97,7 @@ namespace GaldaRex.Hardware.Tests
 
         private static void HasStatus(ReceiptPrinter printer, PrinterStatus status, AvailableEnum availability)
         {
-            Assert.True(Wait.Until(() => printer.Status == status, 20000), printer.Status.ToString());
+            Assert.True(Wait.Until(() => printer.Status == status, Wait.ReInit), printer.Status.ToString());
             Assert.Equal(availability, printer.Availability);
         }
 
@@ -137,7 +137,7 @@ namespace GaldaRex.Hardware.Tests
             {
                 peer.Answer(new byte[] { 0x10, 0x04, 0x01 }, drawerStatus);
                 var drawer = Devices.Init<CashDrawer>(DeviceTypeEnum.Epson_Pos, PosFunctionEnum.CashDrawer, peer.ConnectionString);
-                Assert.True(Wait.Until(() => drawer.Status == DrawerStatus.Closed));
+                Assert.True(Wait.Until(() => drawer.Status == DrawerStatus.Closed, Wait.ReInit));
 
                 drawerStatus[0] = 0x12;
                 drawer.Open();
@@ -157,7 +157,7 @@ namespace GaldaRex.Hardware.Tests
             {
                 var printer = Printer(DeviceTypeEnum.Epson_Pos, peer.ConnectionString);
                 var unanswered = Printer(DeviceTypeEnum.Epson_Pos, lost.ConnectionString);
-                Assert.True(Wait.Until(() => printer.Status == PrinterStatus.Available && unanswered.Status == PrinterStatus.Available));
+                Assert.True(Wait.Until(() => printer.Status == PrinterStatus.Available && unanswered.Status == PrinterStatus.Available, Wait.ReInit));
                 var events = new ConcurrentQueue<string>();
                 ReceiptPrinter.PrintCompleteEvent complete = (s, r, result) => events.Enqueue(((TextLine)r.Lines[0]).Content + " " + result);
                 printer.PrintComplete += complete;

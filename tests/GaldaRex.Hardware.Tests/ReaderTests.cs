@@ -70,7 +70,8 @@ namespace GaldaRex.Hardware.Tests
                 peer.Answer(Frame("01 16 01 00"), Frame("01 18 01 01"));
                 peer.Answer(Frame("01 14"), Frame("01 15 08 " + tag));
                 var reader = Devices.Init<IdentificationReader>(DeviceTypeEnum.Display_Module_Swallow_Tiris, PosFunctionEnum.CardReader, peer.ConnectionString);
-                Assert.True(peer.WaitConnected());
+                // the module's init (FF 11 32) has arrived, so the lid commands are not sent while the connection is being announced
+                Assert.True(peer.WaitReceived(Frame("FF 11 32"), Wait.ReInit));
                 var statuses = new List<IdentificationReader.IdentificationReaderStatus>();
                 reader.StatusChanged += r => { lock (statuses) statuses.Add(r.Status); };
 

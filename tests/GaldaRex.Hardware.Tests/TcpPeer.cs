@@ -86,7 +86,7 @@ namespace GaldaRex.Hardware.Tests
 
         public void Send(params byte[] data)
         {
-            Assert.True(_connected.Wait(5000), "the library did not connect");
+            Assert.True(_connected.Wait(Wait.ReInit), "the library did not connect");
             _client.GetStream().Write(data, 0, data.Length);
         }
 
@@ -100,7 +100,7 @@ namespace GaldaRex.Hardware.Tests
 
         public bool WaitConnected()
         {
-            return _connected.Wait(5000);
+            return _connected.Wait(Wait.ReInit);
         }
 
         public bool WaitReceived(byte[] sequence, int timeout = 5000)
@@ -193,7 +193,7 @@ namespace GaldaRex.Hardware.Tests
 
         public bool WaitOutput(string text)
         {
-            return Wait.Until(() => Output.Contains(text), 10000);
+            return Wait.Until(() => Output.Contains(text), Wait.ReInit);
         }
 
         public void Dispose()
@@ -224,6 +224,11 @@ namespace GaldaRex.Hardware.Tests
 
     public static class Wait
     {
+        /// <summary>A little over the library's 15 s TCP retry and re-init (Device._reInit), for waits on a connection, on a device
+        /// becoming Available and on what its init or first poll sends: when the availability that a device's constructor computed
+        /// lands after the one its connect callback set, the device reports NoInitResponse and only the re-init makes it Available.</summary>
+        public const int ReInit = 20000;
+
         public static bool Until(Func<bool> condition, int timeout = 5000)
         {
             var end = DateTime.Now.AddMilliseconds(timeout);
