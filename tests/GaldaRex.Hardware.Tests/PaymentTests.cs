@@ -45,7 +45,7 @@ namespace GaldaRex.Hardware.Tests
         private static PaymentUnit_Midaria Midaria(TcpPeer peer, List<PaymentResultType> results)
         {
             var unit = Devices.Init<PaymentUnit>(DeviceTypeEnum.Midaria_Pci, PosFunctionEnum.PaymentTerminal, peer.ConnectionString);
-            unit.OnPaymentResult += r => { results.Add(r); return true; };
+            unit.OnPaymentResult += r => { lock (results) results.Add(r); return true; };
             return Assert.IsType<PaymentUnit_Midaria>(unit);
         }
 
@@ -69,7 +69,7 @@ namespace GaldaRex.Hardware.Tests
                 int sent = peer.Received.Length;
                 peer.Send(Response("VI", '0'));
 
-                Assert.True(Wait.Until(() => results.Count == 1));
+                Assert.True(Wait.Until(() => { lock (results) return results.Count == 1; }));
                 Assert.Equal(PaymentResultEnum.Success, results[0].PaymentResult);
                 Assert.Equal(12.50M, results[0].Amount);
                 Assert.Equal(PaymentMethodEnum.Card, results[0].PaymentMethod);
@@ -93,7 +93,7 @@ namespace GaldaRex.Hardware.Tests
                 Assert.Equal(StartPaymentResultEnum.PaymentPending, unit.StartPayment(12.50M, "R2"));
                 // code A (hex): the terminal is still busy with a transaction
                 peer.Send(Response("VI", 'A'));
-                Assert.True(Wait.Until(() => results.Count == 1));
+                Assert.True(Wait.Until(() => { lock (results) return results.Count == 1; }));
                 Assert.Equal(PaymentResultEnum.Failed, results[0].PaymentResult);
                 Assert.Equal(0M, results[0].Amount);
                 Assert.Equal(2, Requests(peer));
@@ -103,7 +103,7 @@ namespace GaldaRex.Hardware.Tests
                 Assert.True(Wait.Until(() => Requests(peer) == 3));
                 AckAndAwaitResponse(peer, unit);
                 peer.Send(Response("CK", '0'));
-                Assert.True(Wait.Until(() => results.Count == 2));
+                Assert.True(Wait.Until(() => { lock (results) return results.Count == 2; }));
                 Assert.Equal(PaymentResultEnum.Success, results[1].PaymentResult);
                 Assert.Equal(PaymentMethodEnum.Undefined, results[1].PaymentMethod);
             }
@@ -143,7 +143,7 @@ namespace GaldaRex.Hardware.Tests
         private static PaymentUnit_MidariaPos MidariaPos(Terminal terminal, List<PaymentResultType> results)
         {
             var unit = Devices.Init<PaymentUnit_MidariaPos>(DeviceTypeEnum.Midaria_Pos, PosFunctionEnum.PaymentTerminal, terminal.ConnectionString);
-            unit.OnPaymentResult += r => { results.Add(r); return true; };
+            unit.OnPaymentResult += r => { lock (results) results.Add(r); return true; };
             Assert.True(terminal.WaitOutput("POS connected"));
             return unit;
         }
@@ -169,7 +169,7 @@ namespace GaldaRex.Hardware.Tests
 
                 Assert.Equal(StartPaymentResultEnum.Started, unit.StartPayment(12.50M, "R1", 7));
 
-                Assert.True(Wait.Until(() => results.Count == 1, 10000));
+                Assert.True(Wait.Until(() => { lock (results) return results.Count == 1; }, 10000));
                 Assert.Equal(new[] { "EUR 12.50", "Insert card" }, display);
                 Assert.Equal(new[] { "Customer pays EUR 12.50 on the terminal" }, instruction);
                 Assert.True(epson.WaitReceived(Encoding.ASCII.GetBytes("Reference R1")));
@@ -198,7 +198,7 @@ namespace GaldaRex.Hardware.Tests
                 // above the stand-in's limit: declined
                 Assert.Equal(StartPaymentResultEnum.Started, unit.StartPayment(50M, "R2", 0));
                 Assert.Equal(StartPaymentResultEnum.PaymentPending, unit.StartPayment(1M, "R3", 0));
-                Assert.True(Wait.Until(() => results.Count == 1, 10000));
+                Assert.True(Wait.Until(() => { lock (results) return results.Count == 1; }, 10000));
                 Assert.Equal(PaymentResultEnum.Failed, results[0].PaymentResult);
                 Assert.Equal(0M, results[0].Amount);
 

@@ -50,7 +50,7 @@ namespace GaldaRex.Hardware.Tests
             {
                 Reader(peer, type, reads);
                 peer.Send(Hex(sent));
-                Assert.True(Wait.Until(() => reads.Count > 0), "no identification read");
+                Assert.True(Wait.Until(() => { lock (reads) return reads.Count > 0; }), "no identification read");
                 Assert.Equal(number, reads[0].Number);
                 Assert.Equal(readerType, reads[0].Type);
             }
