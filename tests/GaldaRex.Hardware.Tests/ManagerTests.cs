@@ -125,13 +125,21 @@ namespace GaldaRex.Hardware.Tests
             using (var peer = new TcpPeer())
             {
                 // the I/O module asks for its configuration on connect (FF 05) and is initiated by the answer (.. 06 ..)
-                peer.Answer(new byte[] { 0x02, 0xFF, 0x05, 0x03 }, new byte[] { 0x02, 0x01, 0x06, 0x04, 0x03 });
+                var answer = new byte[] { 0x02, 0x01, 0x06, 0x04, 0x03 };
+                peer.Answer(new byte[] { 0x02, 0xFF, 0x05, 0x03 }, answer);
                 HardwareManager.PosFunctionMap[PosFunctionEnum.Extension] = DeviceFunctionTypeEnum.Input;
                 var input = Devices.Init<Input>(DeviceTypeEnum.InputOutput_Module, PosFunctionEnum.Extension, peer.ConnectionString);
                 HardwareManager.PosFunctionMap[PosFunctionEnum.Extension] = DeviceFunctionTypeEnum.Extension;
                 var changes = new List<AvailableEnum>();
                 input.AvailabilityChanged += (f, a) => { lock (changes) changes.Add(a); };
-                Assert.True(Wait.Until(() => input.Device.Availability == AvailableEnum.Available, Wait.ReInit));
+                // an answer that comes before the library has marked its init as pending is lost until the next re-init, under load
+                // again and again: the module answers again until it is initiated
+                Func<bool> initiated = () => Wait.Until(() =>
+                {
+                    peer.Send(answer);
+                    return Wait.Until(() => input.Device.Availability == AvailableEnum.Available, 500);
+                }, Wait.ReInit);
+                Assert.True(initiated());
 
                 // presence is polled (FF 03, escaped); no reply within three polls: not present; a reconnect initiates it again
                 var presence = (ThreadTimer)typeof(Device).GetField("_timerCheckPresence", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(input.Device);
@@ -141,7 +149,7 @@ namespace GaldaRex.Hardware.Tests
 
                 peer.Drop();
                 Assert.True(Wait.Until(() => { lock (changes) return changes.Contains(AvailableEnum.NotConnected); }, 10000));
-                Assert.True(Wait.Until(() => input.Device.Availability == AvailableEnum.Available, Wait.ReInit));
+                Assert.True(initiated());
                 Assert.Equal(AvailableEnum.Available, input.Availability);
             }
         }

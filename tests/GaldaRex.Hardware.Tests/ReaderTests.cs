@@ -99,6 +99,8 @@ namespace GaldaRex.Hardware.Tests
             using (var peer = new TcpPeer())
             {
                 var reader = Reader(peer, DeviceTypeEnum.Display_Module_Mifare, reads);
+                // the module's init has arrived: the library has announced the connection and does not drop the poll below
+                Assert.True(peer.WaitReceived(Frame("FF 11 32"), Wait.ReInit));
 
                 // the same tag again within 500 ms is a repeat; another tag is not
                 peer.Send(Hex(a + a + b));
