@@ -45,18 +45,10 @@ namespace GaldaRex.Hardware.Tests
 
         private static T Init<T>(TcpPeer peer, DeviceTypeEnum deviceType, DeviceFunctionTypeEnum function, int deviceId, int index = 0) where T : DeviceFunction
         {
-            HardwareManager.PosFunctionMap[PosFunctionEnum.Extension] = function;
-            try
+            return Devices.Extension<T>(new PosFunctionConfig
             {
-                return HardwareManager.InitDeviceFunction<T>(new PosFunctionConfig
-                {
-                    DeviceId = deviceId, DeviceType = deviceType, PosFunction = PosFunctionEnum.Extension, ConnectionString = peer.ConnectionString, Index = index
-                });
-            }
-            finally
-            {
-                HardwareManager.PosFunctionMap[PosFunctionEnum.Extension] = DeviceFunctionTypeEnum.Extension;
-            }
+                DeviceId = deviceId, DeviceType = deviceType, ConnectionString = peer.ConnectionString, Index = index
+            }, function);
         }
 
         private static int Count(TcpPeer peer, byte[] sequence)

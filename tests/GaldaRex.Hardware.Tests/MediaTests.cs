@@ -47,9 +47,9 @@ namespace GaldaRex.Hardware.Tests
             var payment = Init<PaymentUnit>(Config(DeviceTypeEnum.Midaria_Pci), PosFunctionEnum.PaymentTerminal);
             var io = Config(DeviceTypeEnum.InputOutput_Module);
             io.ConnectionString = peer.ConnectionString;
-            var output = Extension<Output>(io, DeviceFunctionTypeEnum.Output);
-            var input = Extension<Input>(io, DeviceFunctionTypeEnum.Input);
-            var windowsPrinter = Extension<WindowsPrinter>(Config(DeviceTypeEnum.WindowsPrinter), DeviceFunctionTypeEnum.WindowsPrinter);
+            var output = Devices.Extension<Output>(io, DeviceFunctionTypeEnum.Output);
+            var input = Devices.Extension<Input>(io, DeviceFunctionTypeEnum.Input);
+            var windowsPrinter = Devices.Extension<WindowsPrinter>(Config(DeviceTypeEnum.WindowsPrinter), DeviceFunctionTypeEnum.WindowsPrinter);
             var sim = Config(DeviceTypeEnum.Webcam_Local);
             sim.ConnectionString = "Sim";
             var webcam = Init<Webcam>(sim, PosFunctionEnum.Camera);
@@ -204,9 +204,8 @@ namespace GaldaRex.Hardware.Tests
 
         private static WristbandPrinter.RequestPrintResultEnum PrintWristband(string path, string zpl)
         {
-            HardwareManager.PosFunctionMap[PosFunctionEnum.Extension] = DeviceFunctionTypeEnum.WristbandPrinter;
-            var printer = Devices.Init<WristbandPrinter>(DeviceTypeEnum.Zebra_wristbandprinter, PosFunctionEnum.Extension, "");
-            HardwareManager.PosFunctionMap[PosFunctionEnum.Extension] = DeviceFunctionTypeEnum.Extension;
+            var printer = Devices.Extension<WristbandPrinter>(new PosFunctionConfig
+                { DeviceId = TcpPeer.NewDeviceId(), DeviceType = DeviceTypeEnum.Zebra_wristbandprinter, ConnectionString = "" }, DeviceFunctionTypeEnum.WristbandPrinter);
             Environment.SetEnvironmentVariable("ZEBRA_USB_PRINTERS", path);
             try
             {
@@ -251,19 +250,6 @@ namespace GaldaRex.Hardware.Tests
         {
             config.PosFunction = posFunction;
             return HardwareManager.InitDeviceFunction<T>(config);
-        }
-
-        private static T Extension<T>(PosFunctionConfig config, DeviceFunctionTypeEnum type) where T : DeviceFunction
-        {
-            HardwareManager.PosFunctionMap[PosFunctionEnum.Extension] = type;
-            try
-            {
-                return Init<T>(config, PosFunctionEnum.Extension);
-            }
-            finally
-            {
-                HardwareManager.PosFunctionMap[PosFunctionEnum.Extension] = DeviceFunctionTypeEnum.Extension;
-            }
         }
 
         private static T Open<T>() where T : Form

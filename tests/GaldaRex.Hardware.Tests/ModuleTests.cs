@@ -47,8 +47,8 @@ namespace GaldaRex.Hardware.Tests
             {
                 var config = Config(peer, DeviceTypeEnum.InputOutput_Module, DeviceFlankDetectionEnum.FallingAndRising);
                 config.Index = 2;
-                var output = Init<Output>(config, DeviceFunctionTypeEnum.Output);
-                var input = Init<Input>(config, DeviceFunctionTypeEnum.Input);
+                var output = Devices.Extension<Output>(config, DeviceFunctionTypeEnum.Output);
+                var input = Devices.Extension<Input>(config, DeviceFunctionTypeEnum.Input);
                 Assert.IsType<Output_Login>(output);
                 Assert.IsType<Input_Login>(input);
                 Assert.Same(output.Device, input.Device);
@@ -76,7 +76,7 @@ namespace GaldaRex.Hardware.Tests
         {
             using (var peer = new TcpPeer())
             {
-                var panel = Init<ManagerPanel>(Config(peer, DeviceTypeEnum.Manager_Panel), DeviceFunctionTypeEnum.ManagerPanel);
+                var panel = Devices.Extension<ManagerPanel>(Config(peer, DeviceTypeEnum.Manager_Panel), DeviceFunctionTypeEnum.ManagerPanel);
                 Assert.IsType<ManagerPanel_IxsaRix>(panel);
                 var clicks = new List<string>();
                 panel.ManagerPanelCommand += (p, pos, command) => { lock (clicks) clicks.Add(pos + " " + command); };
@@ -113,9 +113,9 @@ namespace GaldaRex.Hardware.Tests
                 {
                     var config = Config(peer, DeviceTypeEnum.InputOutput_Module, pair.Key);
                     config.Index = 1;
-                    var input = Init<Input>(config, DeviceFunctionTypeEnum.Input);
+                    var input = Devices.Extension<Input>(config, DeviceFunctionTypeEnum.Input);
                     config.Index = 0;
-                    var last = Init<Input>(config, DeviceFunctionTypeEnum.Input); // handles each message after input 1
+                    var last = Devices.Extension<Input>(config, DeviceFunctionTypeEnum.Input); // handles each message after input 1
                     var reported = new List<bool>();
                     input.InputChanged += i => { lock (reported) reported.Add(i.Get()); };
                     Assert.True(peer.WaitReceived(Frame(0xFF, 0x05), Wait.ReInit));
@@ -134,7 +134,7 @@ namespace GaldaRex.Hardware.Tests
         {
             using (var peer = new TcpPeer())
             {
-                var output = Init<Output>(Config(peer, DeviceTypeEnum.InputOutput_Module), DeviceFunctionTypeEnum.Output);
+                var output = Devices.Extension<Output>(Config(peer, DeviceTypeEnum.InputOutput_Module), DeviceFunctionTypeEnum.Output);
                 ((ThreadTimer)typeof(Output).GetField("_timerBlink", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(output)).Interval = 100;
                 Assert.True(peer.WaitReceived(Frame(0xFF, 0x05), Wait.ReInit));
                 var on = Frame(0xFF, 0x07, 0x01, 0x01);
@@ -163,23 +163,9 @@ namespace GaldaRex.Hardware.Tests
         {
             return new PosFunctionConfig
             {
-                DeviceId = TcpPeer.NewDeviceId(), DeviceType = deviceType, PosFunction = PosFunctionEnum.Extension,
+                DeviceId = TcpPeer.NewDeviceId(), DeviceType = deviceType,
                 ConnectionString = peer.ConnectionString, FlankDetection = flank
             };
-        }
-
-        /// <summary>Functions that no PosFunction names are reached through the Extension entry, as a host program does.</summary>
-        private static T Init<T>(PosFunctionConfig config, DeviceFunctionTypeEnum type) where T : DeviceFunction
-        {
-            HardwareManager.PosFunctionMap[PosFunctionEnum.Extension] = type;
-            try
-            {
-                return HardwareManager.InitDeviceFunction<T>(config);
-            }
-            finally
-            {
-                HardwareManager.PosFunctionMap[PosFunctionEnum.Extension] = DeviceFunctionTypeEnum.Extension;
-            }
         }
 
         /// <summary>A Login frame: STX, payload with 02/03/10 escaped as 10 42/10 43/10 50, ETX.</summary>

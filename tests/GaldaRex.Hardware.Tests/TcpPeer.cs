@@ -220,6 +220,21 @@ namespace GaldaRex.Hardware.Tests
                 BusId = busId
             });
         }
+
+        /// <summary>Functions that no PosFunction names are reached through the Extension entry, as a host program does.</summary>
+        public static T Extension<T>(PosFunctionConfig config, PosFunctionConfig.DeviceFunctionTypeEnum type) where T : DeviceFunctions.DeviceFunction
+        {
+            config.PosFunction = PosFunctionConfig.PosFunctionEnum.Extension;
+            HardwareManager.PosFunctionMap[PosFunctionConfig.PosFunctionEnum.Extension] = type;
+            try
+            {
+                return HardwareManager.InitDeviceFunction<T>(config);
+            }
+            finally
+            {
+                HardwareManager.PosFunctionMap[PosFunctionConfig.PosFunctionEnum.Extension] = PosFunctionConfig.DeviceFunctionTypeEnum.Extension;
+            }
+        }
     }
 
     public static class Wait
