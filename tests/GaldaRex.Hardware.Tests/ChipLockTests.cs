@@ -149,11 +149,7 @@ namespace GaldaRex.Hardware.Tests
 
                 // 10 03 38 02 39 and their xor 10: junk byte, STX, DLE-escaped STX, ETX and DLE, ETX (sent again until connected)
                 var frame = new byte[] { 0x00, 0x02, 0x10, 0x50, 0x10, 0x43, 0x38, 0x10, 0x42, 0x39, 0x10, 0x50, 0x03 };
-                Assert.True(Wait.Until(() =>
-                {
-                    bus.AddBusMessageToQueue(0x10, BusCommand.SetLed, new byte[] { 0x02, 0x39 });
-                    return peer.WaitReceived(frame, 200);
-                }));
+                Assert.True(peer.WaitReceived(() => bus.AddBusMessageToQueue(0x10, BusCommand.SetLed, new byte[] { 0x02, 0x39 }), frame));
 
                 // noise, a wrong checksum and a wrong escape are dropped; one frame carries two messages
                 peer.Send(0x55, 0x02, 0x00, 0x01, 0x09, 0x07, 0x03,

@@ -107,14 +107,14 @@ namespace GaldaRex.Hardware.Tests
                 port.Initialize(peer.ConnectionString, null);
                 Assert.True(port.Open(true));
                 // what is sent while the connection is being announced may be dropped, so send until it arrives
-                Assert.True(Wait.Until(() => { port.Send(new byte[] { 1, 2, 3 }); return peer.WaitReceived(new byte[] { 1, 2, 3 }, 200); }, Wait.ReInit));
+                Assert.True(peer.WaitReceived(() => port.Send(new byte[] { 1, 2, 3 }), new byte[] { 1, 2, 3 }, Wait.ReInit));
                 peer.Send(4, 5);
                 Assert.True(Wait.Until(() => { lock (received) return received.Count == 2; }));
 
                 int connections = peer.Connections;
                 peer.Drop();
                 Assert.True(Wait.Until(() => peer.Connections > connections, Wait.ReInit));
-                Assert.True(Wait.Until(() => { port.Send(new byte[] { 6 }); return peer.WaitReceived(new byte[] { 6 }, 200); }, Wait.ReInit));
+                Assert.True(peer.WaitReceived(() => port.Send(new byte[] { 6 }), new byte[] { 6 }, Wait.ReInit));
                 port.Close();
             }
         }

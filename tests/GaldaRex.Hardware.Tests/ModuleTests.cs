@@ -84,11 +84,8 @@ namespace GaldaRex.Hardware.Tests
                 // re-init to mend an availability that its constructor set last (it stays NoInitResponse), so it is not waited for
                 var status = Frame(Bytes(new byte[] { 0xFF, 0xC9, 1, 1 }, Ascii("3"), new byte[] { 0 }, Ascii("T1"),
                     new byte[] { 0, 1, 0, 0, 0, 1, 0 }, Ascii("Hi"), new byte[] { 0 }));
-                Assert.True(Wait.Until(() =>
-                {
-                    panel.SendStatus("3", "T1", "Hi", LedIndicator.LedStatusEnum.On, LedIndicator.LedStatusEnum.Off);
-                    return peer.WaitReceived(status, 200);
-                }, Wait.ReInit));
+                Assert.True(peer.WaitReceived(() => panel.SendStatus("3", "T1", "Hi", LedIndicator.LedStatusEnum.On, LedIndicator.LedStatusEnum.Off),
+                    status, Wait.ReInit));
 
                 // pos text, tu text, then a 32-bit command: 12 short, 13 long; panel 0 reports nothing
                 foreach (var click in new[] { "0\x0C", "3\x0C", "4\x0D" })

@@ -108,6 +108,12 @@ namespace GaldaRex.Hardware.Tests
             return Wait.Until(() => IndexOf(Received, sequence, 0) >= 0, timeout);
         }
 
+        /// <summary>Sends again every 200 ms until the sequence arrives: what the library sends while it announces its connection may be dropped.</summary>
+        public bool WaitReceived(Action send, byte[] sequence, int timeout = 5000)
+        {
+            return Wait.Until(() => { send(); return WaitReceived(sequence, 200); }, timeout);
+        }
+
         public static int IndexOf(byte[] data, byte[] sequence, int start)
         {
             for (int i = start; i <= data.Length - sequence.Length; i++)
