@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using GaldaRex.Gpl;
 using GaldaRex.Hardware.DataPorts;
@@ -117,6 +119,15 @@ namespace GaldaRex.Hardware.Tests
                 Assert.True(peer.WaitReceived(() => port.Send(new byte[] { 6 }), new byte[] { 6 }, Wait.ReInit));
                 port.Close();
             }
+
+            // an address that is IPv6 is connected over IPv6
+            var listener = new TcpListener(IPAddress.IPv6Loopback, 0);
+            listener.Start();
+            var client = new IpAsyncClient("::1") { Port = ((IPEndPoint)listener.LocalEndpoint).Port };
+            client.StartClient();
+            Assert.True(Wait.Until(() => client.Connected), client.LastError);
+            client.Dispose();
+            listener.Stop();
         }
 
         [Fact]

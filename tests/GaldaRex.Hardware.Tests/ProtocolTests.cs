@@ -65,6 +65,8 @@ namespace GaldaRex.Hardware.Tests
             var startLength = new DeviceProtocol_StartLength { StartByte = 0xAA, LengthIndex = 1 };
             Assert.Empty(startLength.InterpretMessage(new byte[] { 0xAA, 0x02, 0x10 }));
             Assert.Equal(new byte[] { 0xAA, 0x02, 0x10, 0x11, 0x5F }, Assert.Single(startLength.InterpretMessage(new byte[] { 0x11, 0x5F })));
+            // bytes before a frame are dropped, a start byte within one is data
+            Assert.Equal(new byte[] { 0xAA, 0x02, 0xAA, 0xAA, 0x5F }, Assert.Single(startLength.InterpretMessage(new byte[] { 0x55, 0xAA, 0x02, 0xAA, 0xAA, 0x5F })));
 
             var kyoto = new DeviceProtocol_Kyoto();
             Assert.Equal(new byte[] { 0x41, 0x0D }, kyoto.Encode(new byte[] { 0x41 }));

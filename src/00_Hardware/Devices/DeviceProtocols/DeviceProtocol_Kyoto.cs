@@ -51,7 +51,7 @@ namespace GaldaRex.Hardware.Devices.DeviceProtocols
                     this.ReceiveBuffer.Add(b);
                 }
 
-                if (b == this._stopByte)
+                if (b == this._stopByte && this._isReceiving)
                 {
                     commands.Add(this.ReceiveBuffer.ToArray());
                     ClearReceiveBuffer();

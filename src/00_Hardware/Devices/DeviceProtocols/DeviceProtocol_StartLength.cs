@@ -35,9 +35,9 @@ namespace GaldaRex.Hardware.Devices.DeviceProtocols
             List<byte[]> commands = new List<byte[]>();
             foreach (byte b in data)
             {
-                if (b == this.StartByte)
+                if (b != this.StartByte && this.ReceiveBuffer.Count == 0)
                 {
-                    this.ClearReceiveBuffer();
+                    continue;
                 }
                 this.ReceiveBuffer.Add(b);
                 if (this.ReceiveBuffer.Count() > 65535)

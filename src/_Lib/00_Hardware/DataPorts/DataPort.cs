@@ -98,12 +98,12 @@ namespace GaldaRex.Hardware.DataPorts
 
     protected void NotifyConnectedChanged(bool connected)
     {
-      if (ConnectedChanged != null && IsConnected != connected)
+      if (IsConnected != connected)
       {
         try
         {
           IsConnected = connected;
-          ConnectedChanged(connected);
+          ConnectedChanged?.Invoke(connected);
         }
         catch (Exception ex)
         {

@@ -25,7 +25,8 @@ namespace GaldaRex.Hardware.DataPorts
     {
       if (_serialPort.BytesToRead != 0)
       {
-        byte[] data = Encoding.Default.GetBytes(_serialPort.ReadExisting());
+        byte[] data = new byte[_serialPort.BytesToRead];
+        Array.Resize(ref data, _serialPort.Read(data, 0, data.Length));
         NotifyDataReceived(data);
       }
     }
@@ -102,6 +103,7 @@ namespace GaldaRex.Hardware.DataPorts
       _serialPort.DataBits = settings.DataBits;
       _serialPort.Parity = settings.Parity;
       _serialPort.StopBits = settings.StopBits;
+      _serialPort.Handshake = settings.FlowControl ? Handshake.RequestToSend : Handshake.None;
     }
   }
 }

@@ -82,7 +82,7 @@ namespace GaldaRex.Hardware.DataPorts
     protected virtual void Dispose(bool disposing)
     {
       _disposed = true;
-      if (disposing && _client != null && _client.Connected)
+      if (disposing && _client != null)
       {
         StopClient();
       }
@@ -127,7 +127,7 @@ namespace GaldaRex.Hardware.DataPorts
         remoteEP = new IPEndPoint(IPaddress, Port);
 
         // Create a TCP/IP socket.
-        _client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        _client = new Socket(IPaddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
         _client.NoDelay = true;
         _client.LingerState = new LingerOption(true, 0);
 
@@ -182,9 +182,9 @@ namespace GaldaRex.Hardware.DataPorts
         DebugLog.LogDebug("client.Connected:" + client.Connected.ToString());
 
         // Complete the connection.
+        client.EndConnect(ar);
         if (client.Connected)
         {
-          client.EndConnect(ar);
           this.Receive(client);
 
           DebugLog.LogDebug("client.Connected2:" + client.Connected.ToString());
@@ -275,7 +275,7 @@ namespace GaldaRex.Hardware.DataPorts
               client.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReceiveCallback), state);
             }
           }
-          else
+          else if (client == _client)
           {
             this.StopClient();
           }
@@ -284,7 +284,8 @@ namespace GaldaRex.Hardware.DataPorts
       catch (System.Net.Sockets.SocketException e)
       {
         this.LastError = e.ToString();
-        StopClient();
+        if (client == _client)
+          StopClient();
       }
       catch (Exception e)
       {
