@@ -98,7 +98,7 @@ namespace GaldaRex.Hardware
                 {
                     lock (_availabilityLock)
                     {
-                        if (value != availablility)
+                        if (value != _availability)
                         {
                             DebugLog.LogDebug(String.Format("Set availability of Device {0} from {1} to {2}", GetType().Name, _availability, value));
                             availablility = _availability = value;
@@ -159,7 +159,7 @@ namespace GaldaRex.Hardware
         private ThreadTimer _timerCheckPresence = new ThreadTimer() { Interval = 5000 };
 
         protected ThreadTimer _reInit = new ThreadTimer() { Interval = 15000 };
-        protected ThreadTimer _timerFinishInit;
+        protected ThreadTimer _timerFinishInit = new ThreadTimer() { Interval = 3000 };
 
         public Device(string connectionString)
         {
@@ -248,7 +248,7 @@ namespace GaldaRex.Hardware
                 return;
             }
 
-            if (!DataPort.IsConnected)
+            if (DataPort == null || !DataPort.IsConnected)
             {
                 DebugLog.LogDebug(String.Format("Send: {0} IsConnected=false", DataPort.ConnectionString.ToString()));
                 return;
@@ -263,6 +263,9 @@ namespace GaldaRex.Hardware
         
         public void Dispose()
         {
+            _timerCheckPresence.Enabled = false;
+            _reInit.Enabled = false;
+            _timerFinishInit.Enabled = false;
             if (DataPort != null && DataPort.IsOpen)
             {
                 DataPort.Close();
@@ -272,12 +275,11 @@ namespace GaldaRex.Hardware
         public void Init()
         {
             IsPresent = true;
+            IsInitiated = false;
             if (_Init())
             {
                 // Process with a small delay because device would not make sure that the init answers a presence
-                _timerFinishInit = new ThreadTimer() { Interval = 3000 };
                 _timerFinishInit.Enabled = true;
-                IsInitiated = false;
             }
             UpdateAvailability();
         }
@@ -286,7 +288,7 @@ namespace GaldaRex.Hardware
             if (Settings != null && Settings.HardResetCmd != null && Settings.HardResetCmd.Length > 0)
             {
                 Send(Settings.HardResetCmd);
-                DebugLog.LogDebug(String.Format("Device: {0} send hardreset", DataPort.ConnectionString.ToString()));
+                DebugLog.LogDebug(String.Format("Device: {0} send hardreset", ConnectionString));
             }
         }
         
@@ -331,7 +333,7 @@ namespace GaldaRex.Hardware
                 }
 
                 DeviceProtocol = protocol;
-                DataPort.Open(true);
+                DataPort?.Open(true);
                 UpdateAvailability();
             }
         }
@@ -389,7 +391,7 @@ namespace GaldaRex.Hardware
             }
 
             // Send detection only when connected
-            if (!DataPort.IsConnected)
+            if (DataPort == null || !DataPort.IsConnected)
             {
                 return;
             }
@@ -411,6 +413,7 @@ namespace GaldaRex.Hardware
 
         private void _timerFinishInit_Tick(object sender, EventArgs e)
         {
+            _timerFinishInit.Enabled = false;
             UpdateAvailability();
         }
         private void _reInit_Tick(object sender, EventArgs e)

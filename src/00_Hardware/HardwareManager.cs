@@ -158,7 +158,7 @@ namespace GaldaRex.Hardware
             catch (Exception ex)
             {
                 DebugLog.LogFatal("HardwareManager.InitDeviceFunction - exception occurred: " + ex.ToString());
-                if (device != null)
+                if (device != null && !_devices.Contains(device))
                     device.Dispose();
                 throw ex;
             }

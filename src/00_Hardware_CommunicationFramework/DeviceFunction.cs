@@ -43,7 +43,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
                 {
                     lock (_availabilityLock)
                     {
-                        if (value != oldValue)
+                        if (value != _availability)
                         {
                             DebugLog.LogDebug(string.Format("Update availability of DeviceFunction  {0} from {1} to {2}", GetType().Name, _availability, value));
                             oldValue = _availability = value;

@@ -68,8 +68,11 @@ namespace GaldaRex.Gpl
 
         public void Dispose()
         {
-            _enabled = false;
-            _timer.Dispose();
+            lock (_lock)
+            {
+                _enabled = false;
+                _timer.Dispose();
+            }
         }
     }
 }

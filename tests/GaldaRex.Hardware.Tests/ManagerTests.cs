@@ -64,6 +64,10 @@ namespace GaldaRex.Hardware.Tests
                 Assert.Equal("CashDrawer_CashBases", drawer.GetType().Name);
                 Assert.Same(display.Device, drawer.Device);
                 Assert.Same(drawer, HardwareManager.InitDeviceFunction<CashDrawer>(config));
+                // a function that the device lacks fails and leaves the device open to the functions it has
+                config.PosFunction = PosFunctionEnum.CardReader;
+                Assert.Throws<NotImplementedException>(() => HardwareManager.InitDeviceFunction<IdentificationReader>(config));
+                Assert.True(display.Device.DataPort.IsOpen);
 
                 var error = Assert.Throws<ApplicationException>(() =>
                     Devices.Init<IdentificationReader>(DeviceTypeEnum.Tiris, PosFunctionEnum.CardReader, epson.ConnectionString));
@@ -133,6 +137,17 @@ namespace GaldaRex.Hardware.Tests
         [Fact]
         public void DeviceInitPresenceAndAvailability()
         {
+            // a device without a connection string, as simulations are given, is built not connected, and its presence poll runs
+            // through to the handlers after the device's own
+            var presenceTimer = typeof(Device).GetField("_timerCheckPresence", BindingFlags.NonPublic | BindingFlags.Instance);
+            var simulated = Devices.Init<IdentificationReader>(DeviceTypeEnum.Tiris, PosFunctionEnum.CardReader, "", simulation: true);
+            Assert.Equal(AvailableEnum.NotConnected, simulated.Device.Availability);
+            var poll = (ThreadTimer)presenceTimer.GetValue(simulated.Device);
+            int ticks = 0;
+            poll.Tick += (s, e) => ticks++;
+            poll.Interval = 100;
+            Assert.True(Wait.Until(() => ticks > 0));
+
             using (var peer = new TcpPeer())
             {
                 // the I/O module asks for its configuration on connect (FF 05) and is initiated by the answer (.. 06 ..)
@@ -153,7 +168,7 @@ namespace GaldaRex.Hardware.Tests
                 Assert.True(initiated());
 
                 // presence is polled (FF 03, escaped); no reply within three polls: not present; a reconnect initiates it again
-                var presence = (ThreadTimer)typeof(Device).GetField("_timerCheckPresence", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(input.Device);
+                var presence = (ThreadTimer)presenceTimer.GetValue(input.Device);
                 presence.Interval = 100;
                 Assert.True(peer.WaitReceived(new byte[] { 0x02, 0xFF, 0x10, 0x43, 0x03 }, Wait.ReInit));
                 Assert.True(Wait.Until(() => input.Availability == AvailableEnum.NotPresent));

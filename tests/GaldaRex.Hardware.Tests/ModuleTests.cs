@@ -78,6 +78,7 @@ namespace GaldaRex.Hardware.Tests
             {
                 var panel = Devices.Extension<ManagerPanel>(Config(peer, DeviceTypeEnum.Manager_Panel), DeviceFunctionTypeEnum.ManagerPanel);
                 Assert.IsType<ManagerPanel_IxsaRix>(panel);
+                panel.HandleMessage(Bytes(new byte[] { 0xFF, 0xC9, 1, 1 }, Ascii("3"), new byte[] { 0, 0x54, 0, 0x0C, 0, 0, 0 })); // heard by no one
                 var clicks = new List<string>();
                 panel.ManagerPanelCommand += (p, pos, command) => { lock (clicks) clicks.Add(pos + " " + command); };
                 // sent until it arrives: what is sent while the connection is being announced may be dropped, and the panel has no

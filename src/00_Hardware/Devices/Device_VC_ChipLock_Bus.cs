@@ -113,7 +113,7 @@ namespace GaldaRex.Hardware
                 {
                     DataPort.DataReceived += DataReceived;
                     DataPort.Initialize(_connectionString, settings);
-                    DataPort.ConnectedChanged += DataPortConnectedChanged;
+                    DataPort.ConnectedChanged += connected => DataPortConnectedChanged?.Invoke(connected);
                 }
                 if (!DataPort.IsConnected)
                 {
@@ -277,7 +277,7 @@ namespace GaldaRex.Hardware
             {
                 if (_BusState == BusState.ReadyForSending)
                 {
-                    foreach (var m in _BusMessagesSend)
+                    foreach (var m in _BusMessagesSend.ToList())
                     {
                         AddBusMessageToQueue(m.ID, m.Command, m.Data);
                     }

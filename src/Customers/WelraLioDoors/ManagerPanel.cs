@@ -26,7 +26,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
     #region Public Functions
     protected void NotifyManagerPanelCommand(ManagerPanel managerPanel, int posId, ManagerPanelCommandEnum command)
     {
-      ManagerPanelCommand(managerPanel, posId, command);
+      ManagerPanelCommand?.Invoke(managerPanel, posId, command);
     }
 
     public abstract void SendStatus(string pos, string tu, string display, LedIndicator.LedStatusEnum ledRed, LedIndicator.LedStatusEnum ledGreen);

@@ -26,7 +26,7 @@ namespace GaldaRex.Hardware.Devices
                     StopBits = System.IO.Ports.StopBits.None,
                     FlowControl = false,
                 });
-            DataPort.Open(true);
+            DataPort?.Open(true);
             }
 
 
