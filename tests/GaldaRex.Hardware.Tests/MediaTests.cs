@@ -77,6 +77,10 @@ namespace GaldaRex.Hardware.Tests
             Click(form, "buttonReceiptPrinterFinished");
             Assert.True(Wait.Until(() => printed == ReceiptPrinter.ReceiptPrintResultEnum.OK_PaperLow));
             Closed(form);
+            // the print timeout, fired as Finished was clicked, reports nothing more
+            typeof(SimulationReceiptPrinter).GetMethod("HandleSimulatedPrintResult", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(printer, new object[] { ReceiptPrinter.ReceiptPrintResultEnum.Timeout });
+            Assert.Equal(ReceiptPrinter.ReceiptPrintResultEnum.OK_PaperLow, printed);
 
             display.Show(new LineDisplay.Content { Lines = new[] { "Welcome", "Total 2.50 and some more" } });
             form = Open<LineDisplaySimControl>();
@@ -138,6 +142,18 @@ namespace GaldaRex.Hardware.Tests
             var file = Path.Combine(spool, "ticket.pdf");
             Assert.True(Wait.Until(() => File.Exists(file)));
             Assert.Equal("%PDF-1.4 ticket", File.ReadAllText(file));
+
+            // with no program to print through, the failure reaches the caller
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", spool);
+            try
+            {
+                Assert.Throws<System.ComponentModel.Win32Exception>(() => printer.Print(new byte[] { 1 }, "unprinted.pdf"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
         }
 
         [Fact]

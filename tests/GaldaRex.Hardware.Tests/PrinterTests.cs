@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using GaldaRex.Gpl;
+using GaldaRex.Gpl.Barcode;
 using GaldaRex.Hardware.DeviceFunctions;
 using GaldaRex.Model;
 using Xunit;
@@ -87,12 +88,17 @@ namespace GaldaRex.Hardware.Tests
 
         private static void PrintsOk(ReceiptPrinter printer, string text)
         {
+            Assert.Equal(ReceiptPrinter.ReceiptPrintResultEnum.OK, Print(printer, new TextLine { Content = text }));
+        }
+
+        private static ReceiptPrinter.ReceiptPrintResultEnum Print(ReceiptPrinter printer, params ReceiptLine[] lines)
+        {
             Assert.True(Wait.Until(() => printer.Status == PrinterStatus.Available, Wait.ReInit), printer.Status.ToString());
             var results = new BlockingCollection<ReceiptPrinter.ReceiptPrintResultEnum>();
             printer.PrintComplete += (s, r, result) => results.Add(result);
-            printer.RequestPrint(new[] { text }, 1);
+            printer.RequestPrint(lines, 1);
             Assert.True(results.TryTake(out var first, 8000));
-            Assert.Equal(ReceiptPrinter.ReceiptPrintResultEnum.OK, first);
+            return first;
         }
 
         private static void HasStatus(ReceiptPrinter printer, PrinterStatus status, AvailableEnum availability)
@@ -106,8 +112,13 @@ namespace GaldaRex.Hardware.Tests
         {
             using (var peer = Epson(0x12))
             {
-                PrintsOk(Printer(DeviceTypeEnum.Epson_Pos, peer.ConnectionString), "Epson receipt");
+                Assert.Equal(ReceiptPrinter.ReceiptPrintResultEnum.OK, Print(Printer(DeviceTypeEnum.Epson_Pos, peer.ConnectionString), new TextLine { Content = "Epson receipt" },
+                    new BarcodeLine { Barcode = new Barcode { type = Barcode.BarcodeType.CODE128, code = "AB-128" } },
+                    new BarcodeLine { Barcode = new Barcode { type = Barcode.BarcodeType.EAN8, code = "9638507" } }));
                 Assert.True(peer.WaitReceived(Ascii("Epson receipt")));
+                // CODE128 (73) with its length and code set A, EAN8 (3) ended by NUL
+                Assert.True(peer.WaitReceived(new byte[] { 0x1D, 0x6B, 0x49, 8, 0x7B, 0x41 }.Concat(Ascii("AB-128")).ToArray()));
+                Assert.True(peer.WaitReceived(new byte[] { 0x1D, 0x6B, 0x03 }.Concat(Ascii("9638507")).Concat(new byte[] { 0 }).ToArray()));
                 Assert.True(peer.WaitReceived(new byte[] { 0x1D, 0x56, 0x01 }));
             }
         }
@@ -116,9 +127,12 @@ namespace GaldaRex.Hardware.Tests
         public void HengstlerPrintsReceipt()
         {
             using (var peer = Hengstler(0))
+            using (var lost = Hengstler(0x08))
             {
                 PrintsOk(Printer(DeviceTypeEnum.Hengstler_Indentification, peer.ConnectionString), "Hengstler receipt");
                 Assert.True(peer.WaitReceived(Ascii("Hengstler receipt\n")));
+                // the status read after printing reports the printout lost
+                Assert.Equal(ReceiptPrinter.ReceiptPrintResultEnum.Failed, Print(Printer(DeviceTypeEnum.Hengstler_Indentification, lost.ConnectionString), new TextLine { Content = "lost" }));
             }
         }
 
@@ -176,9 +190,17 @@ namespace GaldaRex.Hardware.Tests
                 printer.RetryRequest(first.RequestID);
                 printer.CancelRequest(second.RequestID);
 
-                Assert.True(Wait.Until(() => events.Count == 4, 10000), string.Join(", ", events));
+                Assert.True(Wait.Until(() => events.Count == 4, Wait.ReInit), string.Join(", ", events));
                 Assert.Equal(new[] { "first CoverOpened", "first OK", "lost Timeout", "second Canceled" }, events.OrderBy(e => e));
                 Assert.Equal(-1, TcpPeer.IndexOf(peer.Received, Ascii("second"), 0));
+
+                // a waiting request is canceled at once while another prints (150 lines take the printer 3 s), and that print goes on
+                var printing = printer.RequestPrint(Enumerable.Repeat("printing", 150), 1);
+                var waiting = printer.RequestPrint(new[] { "waiting" }, 1);
+                Assert.True(Wait.Until(() => printing.Status == PrintRequest.StatusEnum.Executing));
+                printer.CancelRequest(waiting.RequestID);
+                Assert.True(Wait.Until(() => events.Count == 6, Wait.ReInit), string.Join(", ", events));
+                Assert.Equal(new[] { "waiting Canceled", "printing OK" }, events.Skip(4));
             }
         }
 
@@ -188,7 +210,7 @@ namespace GaldaRex.Hardware.Tests
             using (var epsonLow = Epson(0x12 | 0x0C))
             using (var epsonEmpty = Epson(0x12 | 0x60))
             using (var hengstlerLow = Hengstler(0x20))
-            using (var hengstlerEmpty = Hengstler(0x10))
+            using (var hengstlerEmpty = Hengstler(0x40))
             {
                 var low = Printer(DeviceTypeEnum.Epson_Pos, epsonLow.ConnectionString);
                 var empty = Printer(DeviceTypeEnum.Epson_Pos, epsonEmpty.ConnectionString);

@@ -157,7 +157,8 @@ namespace GaldaRex.Hardware.DeviceFunctions
                     DebugLog.LogError("CheckPrintProcessStatus - Timeout while retrieving the Hengstler print process status on " + this._parent.ConnectionString);
                     return success;
                 }
-                DebugLog.LogInfo("PrintProcessStatus: " + this._lastReceivedMessage.ToString());
+                DebugLog.LogInfo("PrintProcessStatus: " + Gpl.StringHelper.GetHexStringFromBytes(this._lastReceivedMessage));
+                success = (ErrorCode & 0x00000058) == 0; //Hengstler last printout lost, paper jammed or paper out
                 #endregion Check print process status
             }
             catch (Exception ex)
@@ -239,8 +240,10 @@ namespace GaldaRex.Hardware.DeviceFunctions
                     {
                         try
                         {
-                            if ((ErrorCode & 0x00000010) == 0x00000010)
+                            if ((ErrorCode & 0x00000040) == 0x00000040)//Hengstler paper out detected
                                 Status = ReceiptPrinterStatusEnum.PaperEmpty;
+                            else if ((ErrorCode & 0x00000010) == 0x00000010)//Hengstler paper jammed
+                                Status = ReceiptPrinterStatusEnum.Unavailable;
                             else if ((ErrorCode & 0x80008000) != 0) //Hengstler printer not available or printer chute open
                                 ;//nothing to do
                             else if ((ErrorCode & 0x00000020) == 0x00000020)//Hengstler paper low detected

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using GaldaRex.Gpl;
 using GaldaRex.Model.Messages;
@@ -24,9 +25,12 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
         public void Print_FileName(string fileName)
         {
-            Thread printThread = new Thread(PrintThreadProc);
+            Exception printException = null;
+            Thread printThread = new Thread(o => { try { PrintThreadProc(o); } catch (Exception ex) { printException = ex; } });
             printThread.Start(fileName);
             printThread.Join();
+            if (printException != null)
+                ExceptionDispatchInfo.Capture(printException).Throw();
         }
 
         private void PrintThreadProc(object o)
@@ -52,15 +56,18 @@ namespace GaldaRex.Hardware.DeviceFunctions
                 // Probably software is waiting for user input like a save dialog. We will kill it if it is adobe reader
                 if (fileName.EndsWith(".pdf"))
                 {
-                    Process process = Process.GetProcesses().Where(x => x.ProcessName.ToLower().StartsWith("acrord32")).OrderByDescending(x => x.StartTime).FirstOrDefault();
+                    Process[] processes = Process.GetProcesses();
+                    Process process = processes.Where(x => x.ProcessName.ToLower().StartsWith("acrord32")).OrderByDescending(x => x.StartTime).FirstOrDefault();
 
                     if (process != null)
                     {
                         process.Kill();
                     }
+                    foreach (Process p in processes)
+                        p.Dispose();
                 }
             }
-
+            printProcess.Dispose();
         }
 
         public void Print(byte[] data, string filename)

@@ -18,6 +18,8 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
         ThreadTimer _timer = new ThreadTimer { Interval = 2 * 60 * 1000 };
 
+        object _lock = new object();
+
         public SimulationReceiptPrinter(PosFunctionConfig.PosFunctionEnum posFunction, PosFunctionConfig.DeviceFunctionTypeEnum type, Device device, int index)
             : base(device, posFunction, index, true)
         {
@@ -33,7 +35,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
         {
             base._BeginPrint(request);
 
-            lock (new object())
+            lock (_lock)
             {
                 if (request != null && request.Lines.Count() > 0 && request.NumberOfPrints > 0)
                 {
@@ -58,7 +60,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
         private void HandleSimulatedPrintResult(ReceiptPrintResultEnum result)
         {
-            lock (new object())
+            lock (_lock)
             {
                 if (_simControl != null)
                 {
@@ -66,11 +68,9 @@ namespace GaldaRex.Hardware.DeviceFunctions
                     _simControl.DoClose();
                     _simControl = null;
 
-                    
+                    OnPrintComplete(_currentRequest, result, false);
                 }
                 _timer.Enabled = false;
-
-                OnPrintComplete(_currentRequest, result, false);
             }
         }
 

@@ -25,8 +25,8 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
     private Dictionary<Barcode.BarcodeType, byte> _barcodeTypes = new Dictionary<Barcode.BarcodeType, byte>
     {
-      { Gpl.Barcode.Barcode.BarcodeType.EAN8, 0x49 },
-      { Gpl.Barcode.Barcode.BarcodeType.CODE128, 0x05 },
+      { Gpl.Barcode.Barcode.BarcodeType.EAN8, 0x03 },
+      { Gpl.Barcode.Barcode.BarcodeType.CODE128, 0x49 },
       { Gpl.Barcode.Barcode.BarcodeType.EAN13, 2 }
     };
 
@@ -250,7 +250,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
       List<byte> command = new List<byte>();
       byte[] stringData = null;
 
-      if (type == Barcode.BarcodeType.CODE128) // Barcode Index 2
+      if (type == Barcode.BarcodeType.EAN8) // Barcode Index 2
       {
         stringData = GetBytes(code);
         //Barcodes. Barcode.
@@ -260,7 +260,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
         command.AddRange(stringData);
         command.AddRange(new byte[] { 0x00});
       }
-      else if (type == Barcode.BarcodeType.EAN8)
+      else if (type == Barcode.BarcodeType.CODE128)
       {
         stringData = GetBytes(code);
 

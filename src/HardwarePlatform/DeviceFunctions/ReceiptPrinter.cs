@@ -76,7 +76,10 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
 			public PrintRequest FindRequest(int requestID)
 			{
-				return _requests.Where((PrintRequest r) => r.RequestID == requestID).FirstOrDefault();
+				lock (_lock)
+				{
+					return _requests.Where((PrintRequest r) => r.RequestID == requestID).FirstOrDefault();
+				}
 			}
 
 			public void UpdateRequestStatus(PrintRequest request)
@@ -90,7 +93,11 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
 			public void RetryRequest(int requestID)
 			{
-				FindRequest(requestID).Status = PrintRequest.StatusEnum.Pending;
+				PrintRequest request = FindRequest(requestID);
+				if (request != null)
+				{
+					request.Status = PrintRequest.StatusEnum.Pending;
+				}
 			}
 
 			public void CancelRequest(int requestID)
@@ -104,6 +111,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
 				Queue me = param as Queue;
 				while (true)
 				{
+					PrintRequest executeRequest = null;
 					lock (me._lock)
 					{
 						if (me._requests.Count() > 0)
@@ -113,9 +121,14 @@ namespace GaldaRex.Hardware.DeviceFunctions
 							if (printRequest != null && printRequest.Status == PrintRequest.StatusEnum.Pending)
 							{
 								printRequest.Status = PrintRequest.StatusEnum.Executing;
-								me.RequestPrintExecute(printRequest);
+								executeRequest = printRequest;
 							}
 						}
+					}
+					// the print is waited for outside the lock, so that Add and Remove don't wait for it
+					if (executeRequest != null)
+					{
+						me.RequestPrintExecute(executeRequest);
 					}
 					Thread.Sleep(500);
 				}
@@ -335,7 +348,10 @@ namespace GaldaRex.Hardware.DeviceFunctions
 				{
 					request.RequestComplete.Set();
 				}
-				_currentRequest = null;
+				if (_currentRequest == request)
+				{
+					_currentRequest = null;
+				}
 				if (this.PrintComplete != null)
 				{
 					this.PrintComplete(this, request, result);
@@ -349,7 +365,10 @@ namespace GaldaRex.Hardware.DeviceFunctions
 					request.Status = PrintRequest.StatusEnum.Completed;
 					_printQueue.UpdateRequestStatus(request);
 				}
-				_currentRequest = null;
+				if (_currentRequest == request)
+				{
+					_currentRequest = null;
+				}
 			}
 		}
 

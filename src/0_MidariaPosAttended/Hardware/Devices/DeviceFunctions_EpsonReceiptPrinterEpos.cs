@@ -94,7 +94,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
                 }
                 else
                 {
-                    this.Status = ReceiptPrinterStatusEnum.Available;
+                    this.Status = ReceiptPrinterStatusEnum.Unavailable;
                 }
             }
             else
