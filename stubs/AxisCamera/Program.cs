@@ -1,4 +1,4 @@
-// Stand-in for an Axis network camera: an HTTP server on 127.0.0.1:<port> serving /axis-cgi/mjpg/video.cgi (multipart MJPEG) and /axis-cgi/jpg/image.cgi (one JPEG) of generated frames; given a user and password it refuses other credentials. Not Axis's code.
+// Stand-in for an Axis network camera: an HTTP server on 127.0.0.1:<port> serving /axis-cgi/mjpg/video.cgi (multipart MJPEG) and /axis-cgi/jpg/image.cgi (one JPEG) of generated frames; given a user and password it refuses requests without them or with other credentials. Not Axis's code.
 // Usage: mono AxisCamera.exe <port> [user password]
 using System;
 using System.Drawing;
@@ -37,7 +37,7 @@ namespace AxisCamera
                 string[] resolution = (context.Request.QueryString["resolution"] ?? "640x480").Split('x');
                 Size size = new Size(Int32.Parse(resolution[0]), Int32.Parse(resolution[1]));
                 Console.WriteLine("AxisCamera: " + context.Request.Url.PathAndQuery + (authorization == null ? "" : " with credentials"));
-                if (credentials != null && authorization != null && authorization != credentials)
+                if (credentials != null && authorization != credentials)
                 {
                     response.StatusCode = 401;
                     response.AddHeader("WWW-Authenticate", "Basic realm=\"AXIS\"");

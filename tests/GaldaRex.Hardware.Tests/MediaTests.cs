@@ -27,7 +27,7 @@ namespace GaldaRex.Hardware.Tests
 
         public MediaTests()
         {
-            Environment.SetEnvironmentVariable("DIRECTSHOW_CAMERAS", "Desk=320x240,640x480;Sim=640x480");
+            Environment.SetEnvironmentVariable("DIRECTSHOW_CAMERAS", "Desk=320x240,640x480;Door=640x480;Sim=640x480");
         }
 
         [Fact]
@@ -174,18 +174,41 @@ namespace GaldaRex.Hardware.Tests
         }
 
         [Theory]
-        [InlineData(DeviceTypeEnum.Webcam_Axis)]
-        [InlineData(DeviceTypeEnum.Webcam_Local)]
-        public void WebcamFormCapturesCropsAndApplies(DeviceTypeEnum type)
+        [InlineData(DeviceTypeEnum.Webcam_Axis, true)]
+        [InlineData(DeviceTypeEnum.Webcam_Local, true)]
+        [InlineData(DeviceTypeEnum.Webcam_Local, false)]
+        public void WebcamFormCapturesCropsAndApplies(DeviceTypeEnum type, bool drag)
         {
-            var webcam = Devices.Init<Webcam>(type, PosFunctionEnum.Camera, type == DeviceTypeEnum.Webcam_Axis ? Axis() + ";user;secret" : "Desk");
+            var webcam = Devices.Init<Webcam>(type, PosFunctionEnum.Camera, type == DeviceTypeEnum.Webcam_Axis ? Axis() + ";user;secret" : drag ? "Desk" : "Door");
             Image captured = null;
             webcam.ImageCaptured += image => captured = image;
             webcam.Start(300, 200, CultureInfo.CurrentUICulture.Name);
             var form = Open<WebcamForm>();
             Assert.True(Wait.Until(() => C(form, "labelConnectingInfo").Text == GaldaRexResource.Resource("WebCamCapturing")));
+            // each frame shown releases the one it replaces
+            var video = (PictureBox)C(form, "panelCapturedImagePanel").Controls[0];
+            Func<Image> shown = () => (Image)form.Invoke(new Func<Image>(() => video.Image));
+            Image frame = null;
+            Assert.True(Wait.Until(() => (frame = shown()) != null));
+            Assert.True(Wait.Until(() => shown() != frame));
+            Assert.Throws<ArgumentException>(() => frame.Width);
             var box = C(form, "pictureBoxCapturedImage");
             Click(form, "buttonCapture");
+            if (!drag)
+            {
+                // an image imported after the capture, and a click without a drag: Apply takes the whole image
+                form.Invoke(new Action(() =>
+                {
+                    Handler(form, "ShowCapturedImage", new Bitmap(200, 100));
+                    Handler(form, "pictureBoxCapturedImage_MouseDown", box, new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0));
+                    Handler(form, "pictureBoxCapturedImage_MouseUp", box, new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0));
+                }));
+                Click(form, "buttonApply");
+                Assert.True(Wait.Until(() => captured != null));
+                Assert.Equal(new Size(200, 100), captured.Size);
+                Closed(form);
+                return;
+            }
             form.Invoke(new Action(() =>
             {
                 // drag a selection of 150 x 100 (the 300:200 ratio) over the captured 640 x 480 image, shown at the box's size

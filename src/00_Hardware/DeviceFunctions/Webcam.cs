@@ -102,7 +102,8 @@ namespace GaldaRex.Hardware.DeviceFunctions
             new Thread(() =>
             {
                 Thread.Sleep(100);
-                Status = WebcamStatusEnum.Idle;
+                if (Status == WebcamStatusEnum.Undefined) // a video started meanwhile keeps its status
+                    Status = WebcamStatusEnum.Idle;
             }).Start();
         }
 

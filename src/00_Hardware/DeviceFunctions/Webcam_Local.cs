@@ -22,10 +22,12 @@ namespace GaldaRex.Hardware.DeviceFunctions
                     _camera = new VideoCaptureDevice(device.MonikerString);
                     
                     //select maximum resolution
-                    _camera.VideoResolution = _camera.VideoCapabilities[_camera.VideoCapabilities.Length - 1];
+                    if (_camera.VideoCapabilities.Length > 0)
+                        _camera.VideoResolution = _camera.VideoCapabilities[_camera.VideoCapabilities.Length - 1];
 
                     //save resolution for further use
-                    Resolution = _camera.VideoResolution.FrameSize;
+                    if (_camera.VideoResolution != null)
+                        Resolution = _camera.VideoResolution.FrameSize;
 
                     //subscribe to new frame received event
                     _camera.NewFrame += (sender, eventArgs) =>
@@ -33,8 +35,17 @@ namespace GaldaRex.Hardware.DeviceFunctions
                         //obtain captured bitmap
                         var bitmap = (Bitmap) eventArgs.Frame.Clone();
 
-                        //assign the bitmap to the picture box
-                        _pictureBox.Image = bitmap;
+                        //assign the bitmap to the picture box on its own thread while the video runs, and release the frame it replaces
+                        if (_pictureBox.IsHandleCreated)
+                            _pictureBox.BeginInvoke(new MethodInvoker(() =>
+                            {
+                                if (!_camera.IsRunning)
+                                    return;
+                                Image previousFrame = _pictureBox.Image;
+                                _pictureBox.Image = bitmap;
+                                if (previousFrame != null)
+                                    previousFrame.Dispose();
+                            }));
 
                         //send the bitmap to the webcam form
                         OnFrameReceived(bitmap);

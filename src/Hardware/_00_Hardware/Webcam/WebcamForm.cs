@@ -70,7 +70,8 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
     private void buttonCapture_Click(object sender, EventArgs e)
     {
-      ShowCapturedImage(_webcam.CaptureScreen());
+      if (_videoActive)
+        ShowCapturedImage(_webcam.CaptureScreen());
     }
 
     private void buttonStartVideo_Click(object sender, EventArgs e)
@@ -132,6 +133,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
         }
         else
         {
+          _selectionRect = Rectangle.Empty;
           pictureBoxSelectedImage.Image = pictureBoxCapturedImage.Image;
         }
         RefreshSelectedImage();
@@ -147,9 +149,11 @@ namespace GaldaRex.Hardware.DeviceFunctions
     {
       if (_selectionRect != Rectangle.Empty)
       {
-        Pen pen = new Pen(Brushes.Red, 1.0F);
-        pen.DashStyle = System.Drawing.Drawing2D.DashStyle.Dash;
-        e.Graphics.DrawRectangle(pen, NormalizeRectangle(_selectionRect));
+        using (Pen pen = new Pen(Brushes.Red, 1.0F))
+        {
+          pen.DashStyle = System.Drawing.Drawing2D.DashStyle.Dash;
+          e.Graphics.DrawRectangle(pen, NormalizeRectangle(_selectionRect));
+        }
       }
     }
 
@@ -199,7 +203,8 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
         MemoryStream ms = new MemoryStream();
         CroppedBitmap.Save(ms, ImageFormat.Jpeg);
-        ScaledImage = new Bitmap(ms);
+        using (Bitmap jpegBitmap = new Bitmap(ms))
+          ScaledImage = new Bitmap(jpegBitmap); // a copy, as jpegBitmap reads from ms
         ms.Dispose();
         CroppedBitmap.Dispose();
         g.Dispose();
@@ -337,9 +342,6 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
     private void ShowCapturedImage(Image SelectedImage)
     {
-      if (!_videoActive)
-        return;
-      
       OrignalImage = SelectedImage;
 
       hRes = OrignalImage.Width * 1d / (pictureBoxCapturedImage.Width * 1d);

@@ -46,7 +46,10 @@ namespace GaldaRex.Hardware.DeviceFunctions
         if (ActivePictureBox != null)
         {
           // Clone is needed, otherwise the PictureBox tries to use the memorystream 
+          Image previousFrame = ActivePictureBox.Image;
           ActivePictureBox.Image = (System.Drawing.Bitmap)e.Bitmap.Clone();
+          if (previousFrame != null)
+            previousFrame.Dispose();
           if (!ActivePictureBox.Visible)
             ActivePictureBox.Visible = true;
         }
@@ -118,7 +121,11 @@ namespace GaldaRex.Hardware.DeviceFunctions
         {
           HttpWebRequest request = (HttpWebRequest)WebRequest.Create(String.Format("http://{0}/axis-cgi/jpg/image.cgi?resolution=640x480", Setting[0]));
           request.Timeout = 5000;
-          returnImage = Image.FromStream(((HttpWebResponse)request.GetResponse()).GetResponseStream());
+          if (!String.IsNullOrEmpty(_MJPEGSource.Login))
+            request.Credentials = new NetworkCredential(_MJPEGSource.Login, _MJPEGSource.Password);
+          using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+          using (Image image = Image.FromStream(response.GetResponseStream()))
+            returnImage = new Bitmap(image); // a copy, as the image reads from the response's stream
         }
         catch
         {
