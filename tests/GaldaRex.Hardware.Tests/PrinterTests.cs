@@ -103,8 +103,8 @@ namespace GaldaRex.Hardware.Tests
 
         private static void HasStatus(ReceiptPrinter printer, PrinterStatus status, AvailableEnum availability)
         {
-            Assert.True(Wait.Until(() => printer.Status == status, Wait.ReInit), printer.Status.ToString());
-            Assert.Equal(availability, printer.Availability);
+            // the availability follows the status a moment later
+            Assert.True(Wait.Until(() => printer.Status == status && printer.Availability == availability, Wait.ReInit), printer.Status + " " + printer.Availability);
         }
 
         [Fact]
