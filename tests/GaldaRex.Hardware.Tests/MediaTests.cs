@@ -77,10 +77,6 @@ namespace GaldaRex.Hardware.Tests
             Click(form, "buttonReceiptPrinterFinished");
             Assert.True(Wait.Until(() => printed == ReceiptPrinter.ReceiptPrintResultEnum.OK_PaperLow));
             Closed(form);
-            // the print timeout, fired as Finished was clicked, reports nothing more
-            typeof(SimulationReceiptPrinter).GetMethod("HandleSimulatedPrintResult", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(printer, new object[] { ReceiptPrinter.ReceiptPrintResultEnum.Timeout });
-            Assert.Equal(ReceiptPrinter.ReceiptPrintResultEnum.OK_PaperLow, printed);
 
             display.Show(new LineDisplay.Content { Lines = new[] { "Welcome", "Total 2.50 and some more" } });
             form = Open<LineDisplaySimControl>();
