@@ -56,6 +56,25 @@ namespace GaldaRex.Hardware.Tests
             }
         }
 
+        // a message shorter than its length byte says is dropped, and the tag read after it in the same read is still reported
+        [Theory]
+        [InlineData(DeviceTypeEnum.Display_Module_Tiris, "02 FF 15 04 112233 03")]
+        [InlineData(DeviceTypeEnum.Display_Module_Tiris_3antennas, "02 01 03")]
+        [InlineData(DeviceTypeEnum.Display_Module_Swallow_Tiris, "02 FF 15 04 112233 03")]
+        [InlineData(DeviceTypeEnum.Display_Module_Swallow_Tiris, "02 01 15 04 112233 03")]
+        [InlineData(DeviceTypeEnum.Display_Module_Swallow_Tiris, "02 01 18 01 03")]
+        public void AShortMessageIsDroppedAndTheNextTagRead(DeviceTypeEnum type, string shortMessage)
+        {
+            var reads = new List<IdentificationReader.Identification>();
+            using (var peer = new TcpPeer())
+            {
+                Reader(peer, type, reads);
+                peer.Send(Hex(shortMessage + (type == DeviceTypeEnum.Display_Module_Tiris_3antennas ? "02 01" : "02 FF") + " 15 04 11223344 03"));
+                Assert.True(Wait.Until(() => { lock (reads) return reads.Count > 0; }), "the tag after the short message was lost");
+                Assert.Equal("44332211", reads[0].Number);
+            }
+        }
+
         [Fact]
         public void SwallowTirisTakesTheCardThroughBothLids()
         {
@@ -87,6 +106,25 @@ namespace GaldaRex.Hardware.Tests
                     .Select(c => TcpPeer.IndexOf(received, Frame(c), 0)).ToArray();
                 Assert.DoesNotContain(-1, order);
                 Assert.Equal(order.OrderBy(i => i), order);
+            }
+        }
+
+        [Fact]
+        public void SwallowTirisRecoversFromAnObstructedLidWhileStillReadingTags()
+        {
+            var reads = new List<IdentificationReader.Identification>();
+            using (var peer = new TcpPeer())
+            {
+                peer.Answer(Frame("01 17"), Frame("01 18 01 01"));
+                Reader(peer, DeviceTypeEnum.Display_Module_Swallow_Tiris, reads);
+                Assert.True(peer.WaitReceived(Frame("FF 11 32"), Wait.ReInit));
+
+                // the top lid reports an obstruction; a tag presented meanwhile is reported at once
+                peer.Send(Frame("01 18 04 01"));
+                peer.Send(Hex("02 FF 15 04 11223344 03"));
+                Assert.True(Wait.Until(() => { lock (reads) return reads.Count > 0; }), "messages stalled during the reset");
+                // the lid status asked for after the obstruction shows both lids closed: back to idle, the top reader is polled
+                Assert.True(peer.WaitReceived(Frame("FF 14"), 10000), "the reader did not recover");
             }
         }
 

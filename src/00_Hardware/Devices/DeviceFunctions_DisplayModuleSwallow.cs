@@ -82,7 +82,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
             {
                 var number = string.Empty;
                 var length = e[2];
-                if (e.Length >= length + 2 && length > 0)
+                if (e.Length >= length + 3 && length > 0)
                 {
                     for (var i = length; i >= 1; i--)
                     {
@@ -104,7 +104,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
                 var number = string.Empty;
                 var length = e[2];
-                if (e.Length >= length + 2)
+                if (e.Length >= length + 3)
                 {
                     for (var i = length; i >= 1; i--)
                     {
@@ -126,7 +126,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
                 {
                     _topLidStatus = (LidStatusEnum)e[2];
                 }
-                if (e[3] >= 0 && e[3] <= 5)
+                if (e.Length >= 4 && e[3] >= 0 && e[3] <= 5)
                 {
                     _bottomLidStatus = (LidStatusEnum)e[3];
                 }
@@ -186,6 +186,10 @@ namespace GaldaRex.Hardware.DeviceFunctions
             lock (this)
             {
 
+                if (swallowEvent == EventEnum.LidStatus && (_waitState == WaitStateEnum.StartReset || _waitState == WaitStateEnum.Reset))
+                {
+                    return; // the reset looks at the lid status when its wait is over
+                }
                 if (swallowEvent == EventEnum.LidStatus && (_busyWithLidState == LidStatusEnum.Opening || _busyWithLidState == LidStatusEnum.Closing))
                 {
                     return;
@@ -196,7 +200,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
                     ChangeState(WaitStateEnum.Obstructed);
                     return;
                 }
-                else if (swallowEvent == EventEnum.LidStatus && _busyWithLidState != _requiredLidState)// retry
+                else if (swallowEvent == EventEnum.LidStatus && _requiredLidState != LidStatusEnum.Undefined && _busyWithLidState != _requiredLidState)// retry
                 {
                     BeginLidOperation(_busyWithLid, _requiredLidState);
                     ChangeState(_waitState, _noCardTimeout);
@@ -311,6 +315,18 @@ namespace GaldaRex.Hardware.DeviceFunctions
                             this.ChangeState(WaitStateEnum.Idle);
                         }
                         break;
+                    case WaitStateEnum.StartReset:
+                        if (swallowEvent == EventEnum.StateTimeout)
+                        {
+                            ChangeState(WaitStateEnum.Reset);
+                        }
+                        break;
+                    case WaitStateEnum.Reset:
+                        if (swallowEvent == EventEnum.StateTimeout)
+                        {
+                            ChangeState(WaitStateEnum.StartReset, 2000);
+                        }
+                        break;
                     default:
                         break;
                 }
@@ -369,12 +385,13 @@ namespace GaldaRex.Hardware.DeviceFunctions
                 case WaitStateEnum.Obstructed:
                     NotifyStatusChanged(this);
                     _startOfObstruction = System.DateTime.Now;
-                    ChangeState(WaitStateEnum.Reset);
+                    ChangeState(WaitStateEnum.StartReset, 2000);
 
                     break;
-                case WaitStateEnum.Reset:
-                    System.Threading.Thread.Sleep(2000);
+                case WaitStateEnum.StartReset: // the lid status asked for here is looked at in Reset, when the wait is over
                     PollLidStatus();
+                    break;
+                case WaitStateEnum.Reset:
                     if (_topLidStatus == LidStatusEnum.Closed && _bottomLidStatus == LidStatusEnum.Closed)
                     {
                         ChangeState(WaitStateEnum.Idle);
@@ -388,8 +405,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
                     else
                     {
                         ResetLids();
-                        System.Threading.Thread.Sleep(5000);
-                        ChangeState(WaitStateEnum.Reset, 1000);
+                        msTimeOut = 5000; // then StartReset asks for the lid status again
                     }
                     break;
 

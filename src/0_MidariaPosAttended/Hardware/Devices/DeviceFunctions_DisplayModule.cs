@@ -17,7 +17,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
             {
                 var number = string.Empty;
                 var length = e[2];
-                if (e.Length >= length + 2 && length > 0)
+                if (e.Length >= length + 3 && length > 0)
                 {
                     for (var i = length; i >= 1; i--)
                     {

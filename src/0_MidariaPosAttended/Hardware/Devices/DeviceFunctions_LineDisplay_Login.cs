@@ -62,7 +62,11 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
         public void SetTextOnDisplay(string text)
         {
-            if (_setTextOnDisplayBusy) { return; }
+            lock (_timerTick)
+            {
+                if (_setTextOnDisplayBusy) { return; }
+                _setTextOnDisplayBusy = true;
+            }
 
             _Clear();
 

@@ -45,6 +45,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
                     byte[] newDisplayValue = null;
                     lock (_lock)
                     {
+                        _displayRefreshNeeded = false; // before the text is read: a text shown meanwhile sets it again and is sent on the next run
 
                         if (_displayTextList.Count() == 0)
                         {
@@ -72,8 +73,6 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
                     if (newDisplayValue != null)
                         this.Device.Send(newDisplayValue);
-
-                    _displayRefreshNeeded = false;
                 }
             }
         }

@@ -17,13 +17,15 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
         void StartThread(string[] lines)
         {
+            var shown = new ManualResetEvent(false);
             var thread = new Thread(() =>
             {
                 _simControl = new LineDisplaySimControl();
+                _simControl.HandleCreated += (sender, e) => shown.Set();
                 _simControl.Closing += () =>
                 {
                     _simControl.Closing -= () => { };
-                    _simControl = null;
+                    lock (_showLock) _simControl = null;
                 };
 
                 if (lines.Length == 0)
@@ -37,6 +39,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
             }); thread.Priority = ThreadPriority.BelowNormal;
             thread.IsBackground = true; // Autoclose Simulator at the end of application;
             thread.Start();
+            shown.WaitOne(); // called under _showLock: the next call finds the dialog in _simControl, and its handle made, so ShowLines passes the lines to the dialog's thread
         }
 
         protected override void _Show(string[] lines)

@@ -14,7 +14,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
     public override void HandleMessage(byte[] e)
     {
-      DebugLog.LogInfo("'tiris 3 antennas hanmessage:" + e.Length + " opcode:"+e[1]);
+      DebugLog.LogInfo("'tiris 3 antennas hanmessage:" + e.Length + " opcode:" + (e.Length > 1 ? e[1].ToString() : ""));
       if (e.Length >= 3 && e[0] == 0x01 && e[1] == 0x15)
       {
         var tag = string.Empty;
