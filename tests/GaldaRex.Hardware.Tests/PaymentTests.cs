@@ -100,6 +100,8 @@ namespace GaldaRex.Hardware.Tests
 
                 // the next payment opens the port again; issuer CK is no card
                 Assert.Equal(StartPaymentResultEnum.Started, unit.StartPayment(12.50M, "R3"));
+                // refused while the port is being opened, before the request is sent
+                Assert.Equal(StartPaymentResultEnum.PaymentPending, unit.StartPayment(12.50M, "R4"));
                 Assert.True(Wait.Until(() => Requests(peer) == 3));
                 AckAndAwaitResponse(peer, unit);
                 peer.Send(Response("CK", '0'));

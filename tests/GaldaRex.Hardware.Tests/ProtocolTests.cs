@@ -48,6 +48,11 @@ namespace GaldaRex.Hardware.Tests
             Assert.Empty(protocol.InterpretMessage(frame));
             Assert.Equal(new byte[] { 0x06, 0x15 }, signals);
 
+            // a checksum byte equal to ACK (41 ^ 44 ^ 03) or ENQ (41 ^ 47 ^ 03) is no signal of its own
+            Assert.Equal(Encoding.ASCII.GetBytes("AD"), Assert.Single(protocol.InterpretMessage(protocol.Encode(Encoding.ASCII.GetBytes("AD")))));
+            Assert.Equal(Encoding.ASCII.GetBytes("AG"), Assert.Single(protocol.InterpretMessage(protocol.Encode(Encoding.ASCII.GetBytes("AG")))));
+            Assert.Equal(new byte[] { 0x06, 0x15, 0x06, 0x06 }, signals);
+
             Assert.Equal(new byte[] { 0x04 }, Assert.Single(protocol.InterpretMessage(new byte[] { 0x04 })));
             Assert.Equal(new byte[] { 0x06 }, Assert.Single(protocol.InterpretMessage(new byte[] { 0x06 })));
             Assert.Equal(new byte[] { 0x15 }, Assert.Single(protocol.InterpretMessage(new byte[] { 0x15 })));

@@ -242,6 +242,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
                 {
                     paymentResult.Amount = 0;
                     paymentResult.PaymentResult = PaymentResultEnum.Failed;
+                    Status = StatusEnum.Idle;
                     DebugLog.LogInfo("MIDARIA transaction is in a invalid state or the connection has not been established");
                 }
             }
@@ -287,17 +288,21 @@ namespace GaldaRex.Hardware.DeviceFunctions
         {
             StartPaymentResultEnum returnValue = StartPaymentResultEnum.Undefined;
 
-            if (Status <= StatusEnum.Idle)
+            lock (this)
             {
-                PaymentRequest request = new PaymentRequest() {Amount = amount};
-                Thread thread = new Thread(_DoPayment);
-                thread.Start(request);
+                if (Status <= StatusEnum.Idle)
+                {
+                    Status = StatusEnum.Requesting; // a second call before the thread sends the request is refused
+                    PaymentRequest request = new PaymentRequest() {Amount = amount};
+                    Thread thread = new Thread(_DoPayment);
+                    thread.Start(request);
 
-                returnValue = StartPaymentResultEnum.Started;
-            }
-            else
-            {
-                returnValue = StartPaymentResultEnum.PaymentPending;
+                    returnValue = StartPaymentResultEnum.Started;
+                }
+                else
+                {
+                    returnValue = StartPaymentResultEnum.PaymentPending;
+                }
             }
 
             return returnValue;

@@ -14,6 +14,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
         private PaymentUnitSimControl _simControl;
         private DeviceFunctionTypeEnum _type;
         private List<PaymentMethodEnum> _paymentMethods;
+        private object _lock = new object();
 
         private ThreadTimer _timer = new ThreadTimer { Interval = 3 * 60 * 1000 };
 
@@ -28,14 +29,15 @@ namespace GaldaRex.Hardware.DeviceFunctions
                 _paymentMethods = new List<PaymentMethodEnum>((PaymentMethodEnum[])Enum.GetValues(typeof(PaymentMethodEnum)));
              
             _timer.Tick += (object sender, EventArgs e) => {
-                HandlePaymentResult(PaymentResultEnum.Failed, PaymentMethodEnum.Undefined, _simControl.Amount, _simControl.PaymentReference);
+                HandlePaymentResult(PaymentResultEnum.Failed, PaymentMethodEnum.Undefined, _simControl?.Amount ?? 0, _simControl?.PaymentReference);
             };
         }
 
         public override StartPaymentResultEnum StartPayment(decimal amount, string paymentReference, int shift)
         {            
-            lock (new object())
+            lock (_lock)
             {
+                var shown = new System.Threading.ManualResetEvent(_simControl != null); // a dialog that is there already is shown by its own thread
                 var thread = new System.Threading.Thread(new System.Threading.ThreadStart(() =>
                 {
                     if (_simControl == null)
@@ -43,6 +45,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
                         _simControl = new PaymentUnitSimControl(amount, paymentReference, _paymentMethods);
                         _simControl.SimulatedPaymentResult += _simControl_SimulatedPaymentResult;
                         _simControl.SimulatedCustomerInstruction += _simControl_SimulatedCustomerInstruction;
+                        _simControl.HandleCreated += (sender, e) => shown.Set();
                     }
                     
                     if (!_simControl.Visible)
@@ -51,6 +54,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
                 thread.Priority = System.Threading.ThreadPriority.BelowNormal;
                 thread.IsBackground = true; // Autoclose Simulator at the end of application;
                 thread.Start();
+                shown.WaitOne(); // the next call finds the dialog in _simControl, and shown
                 _timer.Enabled = true;
             }
 
@@ -67,8 +71,12 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
         private void HandlePaymentResult(PaymentResultEnum result, PaymentMethodEnum type, decimal amount, string reference)
         {
-            lock (new object())
+            lock (_lock)
             {
+                if (_simControl == null)
+                {
+                    return; // this payment's result was reported already
+                }
                 if (_simControl != null)
                 {
                     _simControl.SimulatedPaymentResult -= _simControl_SimulatedPaymentResult;

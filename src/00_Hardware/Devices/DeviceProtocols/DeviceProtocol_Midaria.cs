@@ -139,6 +139,7 @@ namespace GaldaRex.Hardware.Devices.DeviceProtocols
                         }
                     }
                     this._isReceivingState = ReceivingStateEnum.Idle;
+                    continue; // the checksum byte is no signal, whatever its value
                 }
                 else
                 {

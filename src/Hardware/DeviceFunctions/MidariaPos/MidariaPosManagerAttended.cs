@@ -144,7 +144,15 @@ namespace GaldaRex.MidariaPos
         private void Send(XElement request)
         {
             var client = new TcpClient(Config.PosAddress, Config.PosPort);
-            MidariaPosFraming.Write(client.GetStream(), request);
+            try
+            {
+                MidariaPosFraming.Write(client.GetStream(), request);
+            }
+            catch
+            {
+                client.Close();
+                throw;
+            }
             new Thread(() =>
             {
                 try
