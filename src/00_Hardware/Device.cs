@@ -248,7 +248,7 @@ namespace GaldaRex.Hardware
                 return;
             }
 
-            if (DataPort == null || !DataPort.IsConnected)
+            if (!DataPort.IsConnected)
             {
                 DebugLog.LogDebug(String.Format("Send: {0} IsConnected=false", DataPort.ConnectionString.ToString()));
                 return;

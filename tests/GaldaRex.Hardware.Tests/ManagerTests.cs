@@ -142,6 +142,7 @@ namespace GaldaRex.Hardware.Tests
             var presenceTimer = typeof(Device).GetField("_timerCheckPresence", BindingFlags.NonPublic | BindingFlags.Instance);
             var simulated = Devices.Init<IdentificationReader>(DeviceTypeEnum.Tiris, PosFunctionEnum.CardReader, "", simulation: true);
             Assert.Equal(AvailableEnum.NotConnected, simulated.Device.Availability);
+            Assert.Equal(AvailableEnum.NotConnected, Devices.Init<IdentificationReader>(DeviceTypeEnum.Display_Module_Tiris, PosFunctionEnum.CardReader, "", simulation: true).Device.Availability);
             var poll = (ThreadTimer)presenceTimer.GetValue(simulated.Device);
             int ticks = 0;
             poll.Tick += (s, e) => ticks++;

@@ -39,12 +39,14 @@ namespace GaldaRex.Hardware.DeviceFunctions
             {
                 if (request != null && request.Lines.Count() > 0 && request.NumberOfPrints > 0)
                 {
+                    var shown = new ManualResetEvent(_simControl != null); // a dialog that is there already is shown by its own thread
                     var thread = new Thread(() =>
                     {
                         if (_simControl == null)
                         {
                             _simControl = new ReceiptPrinterSimControl(request, this.ReceiptWidth);
                             _simControl.SimulatedPrintResult += _simControl_SimulatedPrintResult;
+                            _simControl.HandleCreated += (sender, e) => shown.Set();
                         }
 
                         if (!_simControl.Visible)
@@ -53,6 +55,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
                     thread.Priority = ThreadPriority.BelowNormal;
                     thread.IsBackground = true; // Autoclose Simulator at the end of application;
                     thread.Start();
+                    shown.WaitOne(); // the next print finds the dialog in _simControl, and shown
                     _timer.Enabled = true;
                 }
             }

@@ -35,7 +35,7 @@ namespace GaldaRex.Hardware.Devices
             settings.DiscardIdentificationTimeout = 500;
             InitDeviceCommands(settings);
 
-            DataPort.Open(true);
+            DataPort?.Open(true);
             }
 
         #endregion

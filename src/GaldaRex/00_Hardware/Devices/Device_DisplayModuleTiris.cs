@@ -34,7 +34,7 @@ namespace GaldaRex.Hardware.Devices
             settings.HardResetCmd = new byte[] { 0xFF, 0xFD };
             InitDeviceCommands(settings);
 
-            DataPort.Open(true);
+            DataPort?.Open(true);
             }
 
         #endregion
