@@ -247,7 +247,8 @@ namespace GaldaRex.Hardware.Tests
     {
         /// <summary>A little over the library's 15 s TCP retry and re-init (Device._reInit), for waits on a connection, on a device
         /// becoming Available and on what its init or first poll sends: when the availability that a device's constructor computed
-        /// lands after the one its connect callback set, the device reports NoInitResponse and only the re-init makes it Available.</summary>
+        /// lands after the one its connect callback set, the device reports NoInitResponse until the re-init (or, for a device with an
+        /// init step, the update 3 s after the init) makes it Available.</summary>
         public const int ReInit = 20000;
 
         public static bool Until(Func<bool> condition, int timeout = 5000)
