@@ -376,7 +376,10 @@ namespace GaldaRex.Hardware.DeviceFunctions
 		{
 			request.Status = PrintRequest.StatusEnum.Completed;
 			_printQueue.UpdateRequestStatus(request);
-			_currentRequest = null;
+			if (_currentRequest == request)
+			{
+				_currentRequest = null;
+			}
 			if (this.PrintFailed != null)
 			{
 				this.PrintFailed(this, request, failure);
