@@ -27,6 +27,13 @@ namespace GaldaRex.Hardware.Tests
         private int _answeredUpTo;
         private TcpClient _client;
 
+        static TcpPeer()
+        {
+            // the devices wait for their answers, and a print for its paper, in timer ticks on pool threads, and this process keeps
+            // every device of the run: with the pool's two threads to start with, an answer waited for 1 s can stay unread for seconds
+            ThreadPool.SetMinThreads(64, 64);
+        }
+
         public TcpPeer()
         {
             _listener.Start();
