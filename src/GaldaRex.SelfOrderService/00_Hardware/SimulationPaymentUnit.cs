@@ -73,20 +73,16 @@ namespace GaldaRex.Hardware.DeviceFunctions
         {
             lock (_lock)
             {
-                if (_simControl == null)
-                {
-                    return; // this payment's result was reported already
-                }
                 if (_simControl != null)
                 {
                     _simControl.SimulatedPaymentResult -= _simControl_SimulatedPaymentResult;
                     _simControl.DoClose();
                     _simControl = null;
+
+                    NotifyPaymentResult(new PaymentResultType { PaymentResult = result, PaymentMethod = type, Amount = amount, Reference = reference });
                 }
                 
                 _timer.Enabled = false;
-                                
-                NotifyPaymentResult(new PaymentResultType { PaymentResult = result, PaymentMethod = type, Amount = amount, Reference = reference });
             }
         }
 
