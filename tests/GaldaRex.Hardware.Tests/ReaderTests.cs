@@ -120,11 +120,12 @@ namespace GaldaRex.Hardware.Tests
                 Assert.True(peer.WaitReceived(Frame("FF 11 32"), Wait.ReInit));
 
                 // the top lid reports an obstruction; a tag presented meanwhile is reported at once
+                int obstructed = peer.Received.Length;
                 peer.Send(Frame("01 18 04 01"));
                 peer.Send(Hex("02 FF 15 04 11223344 03"));
                 Assert.True(Wait.Until(() => { lock (reads) return reads.Count > 0; }), "messages stalled during the reset");
                 // the lid status asked for after the obstruction shows both lids closed: back to idle, the top reader is polled
-                Assert.True(peer.WaitReceived(Frame("FF 14"), 10000), "the reader did not recover");
+                Assert.True(Wait.Until(() => TcpPeer.IndexOf(peer.Received, Frame("FF 14"), obstructed) >= 0, 10000), "the reader did not recover");
             }
         }
 
