@@ -17,7 +17,7 @@ namespace GaldaRex.Hardware
     {
         #region internal classes
         internal delegate void MessageReceivedDelegate(byte[] message);
-        internal delegate void AvailabalityChangedDelegate(Device device, AvailableEnum availability);
+        internal delegate void AvailabilityChangedDelegate(Device device, AvailableEnum availability);
 
         public class DeviceSettings
         {
@@ -170,7 +170,7 @@ namespace GaldaRex.Hardware
         protected abstract DeviceFunction OnCreateDeviceFunction(PosFunctionEnum posFunction, DeviceFunctionTypeEnum type, int index, bool simulation);
 
         internal event MessageReceivedDelegate MessageReceived;
-        internal event AvailabalityChangedDelegate AvailabilityChanged;
+        internal event AvailabilityChangedDelegate AvailabilityChanged;
 
         public static Device Create(int deviceId, DeviceTypeEnum type, string connectionString, DeviceFlankDetectionEnum FlankDetection)
         {
