@@ -12,7 +12,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
     /// </summary>
     public abstract class DeviceFunction
     {
-        public delegate void AvailabilityChangedDelegate(DeviceFunction deviceFunction, AvailableEnum avaalibility);
+        public delegate void AvailabilityChangedDelegate(DeviceFunction deviceFunction, AvailableEnum availability);
         public event AvailabilityChangedDelegate AvailabilityChanged;
         private object _availabilityLock = new object();
         private AvailableEnum _availability;
