@@ -37,16 +37,16 @@ namespace GaldaRex.Hardware.DeviceFunctions
             }
             private set
             {
-                var oldValue = _availability;
+                var availability = _availability;
                 bool availabilityChanged = false;
-                if (value != oldValue)
+                if (value != availability)
                 {
                     lock (_availabilityLock)
                     {
                         if (value != _availability)
                         {
                             DebugLog.LogDebug(string.Format("Update availability of DeviceFunction  {0} from {1} to {2}", GetType().Name, _availability, value));
-                            oldValue = _availability = value;
+                            availability = _availability = value;
                             availabilityChanged = true;
                         }
                     }
@@ -55,7 +55,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
                 {
                     if (AvailabilityChanged != null)
                     {
-                        AvailabilityChanged(this, oldValue);
+                        AvailabilityChanged(this, availability);
                     }
                 }
             }
