@@ -92,16 +92,16 @@ namespace GaldaRex.Hardware
             }
             protected set
             {
-                AvailableEnum availablility = _availability;
+                AvailableEnum availability = _availability;
                 bool changed = false;
-                if (value != availablility)
+                if (value != availability)
                 {
                     lock (_availabilityLock)
                     {
                         if (value != _availability)
                         {
                             DebugLog.LogDebug(String.Format("Set availability of Device {0} from {1} to {2}", GetType().Name, _availability, value));
-                            availablility = _availability = value;
+                            availability = _availability = value;
                             changed = true;
                         }
                     }
@@ -112,7 +112,7 @@ namespace GaldaRex.Hardware
                 {
                     if (AvailabilityChanged != null)
                     {
-                        AvailabilityChanged(this, availablility);
+                        AvailabilityChanged(this, availability);
                     }
                 }
             }
