@@ -89,10 +89,9 @@ namespace GaldaRex.Hardware
         {
             try
             {
-                var Examples = (from t in Assembly.GetExecutingAssembly().GetTypes()
-                                where t.IsSubclassOf(typeof(Device)) && !t.IsAbstract
-                                select t).ToArray();
-                return Examples;
+                return (from t in Assembly.GetExecutingAssembly().GetTypes()
+                        where t.IsSubclassOf(typeof(Device)) && !t.IsAbstract
+                        select t).ToArray();
             }
             catch (ReflectionTypeLoadException ex)
             {
