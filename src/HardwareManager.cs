@@ -125,19 +125,19 @@ namespace GaldaRex.Hardware
                     if (deviceType == PosFunctionConfig.DeviceTypeEnum.ChipLocker || deviceType == PosFunctionConfig.DeviceTypeEnum.ChipLocker2)
                     {
                         var ip = DataPorts.ConnectionStringParser.Connection.StringToIpAddressAndPort.Create(connectionString);
-                        string index_t = string.Format("{0}:{1}", ip.Address.Trim(), ip.Port);
+                        string busConnectionString = string.Format("{0}:{1}", ip.Address.Trim(), ip.Port);
                         device.BusId = busId;
 
                         VC_ChipLock_Bus bus = null;
-                        if (VC_ChipLock_Busses.ContainsKey(index_t))
-                            bus = VC_ChipLock_Busses[index_t];
+                        if (VC_ChipLock_Busses.ContainsKey(busConnectionString))
+                            bus = VC_ChipLock_Busses[busConnectionString];
                         else
                         {
-                            bus = new VC_ChipLock_Bus(index_t);
+                            bus = new VC_ChipLock_Bus(busConnectionString);
 
                             bus.BusIntelligenceActive = true;
                             bus.SetDebugSettings(false, 200, true);
-                            VC_ChipLock_Busses.Add(index_t, bus);
+                            VC_ChipLock_Busses.Add(busConnectionString, bus);
                         }
                         ((Device_ChiplockBase)device).AddToBus(bus);
 
