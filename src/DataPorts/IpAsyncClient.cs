@@ -268,8 +268,7 @@ namespace GaldaRex.Hardware.DataPorts
             }
 
             // Get the rest of the data.
-            var StateBuffer = StateObject.BufferSize;
-            state.buffer = new byte[StateBuffer];
+            state.buffer = new byte[StateObject.BufferSize];
             if (client.Connected)
             {
               client.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReceiveCallback), state);
