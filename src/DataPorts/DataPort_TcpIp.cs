@@ -355,7 +355,7 @@ namespace GaldaRex.Hardware.DataPorts
 
       private List<DataInfo> _DataInfo = new List<DataInfo>();
 
-      public int CalculateAllowedCount(int PreveredCount)
+      public int CalculateAllowedCount(int PreferredCount)
       {
         int Result = 0;
         int LimitedCount = 0;
@@ -372,8 +372,8 @@ namespace GaldaRex.Hardware.DataPorts
         if (LimitedCount < LimitCount)
         {
           Result = LimitCount - LimitedCount;
-          if (Result > PreveredCount)
-            Result = PreveredCount;
+          if (Result > PreferredCount)
+            Result = PreferredCount;
 
           _DataInfo.Add(new DataInfo { timestamp = Now, Count = Result });
         }
