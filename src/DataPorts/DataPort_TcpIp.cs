@@ -248,7 +248,7 @@ namespace GaldaRex.Hardware.DataPorts
     private void RunTcpIpCommunicationThread()
     {
       byte[] dataOut = null;
-      int onBaan = 0;
+      int stillQueued = 0;
       int waitTime = 0;
 
       DataLimiter limiter = new DataLimiter();
@@ -266,7 +266,7 @@ namespace GaldaRex.Hardware.DataPorts
             connectedEvent.Set();
 
             dataOut = null;
-            onBaan = 0;
+            stillQueued = 0;
             lock (_DataToSend)
             {
               if (_DataToSend.Count > 0)
@@ -275,14 +275,14 @@ namespace GaldaRex.Hardware.DataPorts
                 {
                   var allowed = limiter.CalculateAllowedCount(_DataToSend.Count);
                   dataOut = _DataToSend.Take(allowed).ToArray();
-                  onBaan = _DataToSend.Count - allowed;
+                  stillQueued = _DataToSend.Count - allowed;
                   _DataToSend.RemoveRange(0, allowed);
                 }
                 else
                 {
                   dataOut = _DataToSend.ToArray();
                   _DataToSend.Clear();
-                  onBaan = 0;
+                  stillQueued = 0;
                 }
               }
             }
@@ -294,12 +294,12 @@ namespace GaldaRex.Hardware.DataPorts
                 lock (_DataToSend)
                 {
                   _DataToSend.InsertRange(0, dataOut);
-                  onBaan = _DataToSend.Count;
+                  stillQueued = _DataToSend.Count;
                 }
               }
               waitTime = 20;
             }
-            else if ((onBaan == 0) && (!_WantedOpenState))
+            else if ((stillQueued == 0) && (!_WantedOpenState))
             {
               _connection.StopClient();
             }
