@@ -81,7 +81,7 @@ namespace GaldaRex.Hardware.Devices
 
         internal bool GetValueFromLockerBits(byte[] data, int index)
             {
-            return ((ushort)(BitConverter.ToUInt16(data, 0) >> index) & 1) == 1; // shift bit all the way to the right, then extract by anding it, result will be true or false
+            return ((BitConverter.ToUInt16(data, 0) >> index) & 1) == 1; // shift bit all the way to the right, then extract by anding it, result will be true or false
             }
 
         internal event VC_ChipLock_Bus.DataArrivedEventHandler BroadcastData;
