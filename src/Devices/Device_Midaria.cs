@@ -18,14 +18,14 @@ namespace GaldaRex.Hardware.Devices
         {
             InitDataPort(new DeviceProtocol_Midaria()
                 {
-                    OutgoingStartByte = (byte)0x02,//2,
-                    OutgoingStopByte = (byte)0x03,//3,
-                    IncomingStartByte = (byte)0x02,//2,
-                    IncomingStopByte = (byte)0x03,//3,
-                    EndOfTransmission = (byte)0x04,//4,
-                    Enquiry = (byte)0x05,//5,
-                    Acknowledge = (byte)0x06,//6,
-                    NegativeAcknowledge = (byte)0x15,//21,
+                    OutgoingStartByte = 0x02,
+                    OutgoingStopByte = 0x03,
+                    IncomingStartByte = 0x02,
+                    IncomingStopByte = 0x03,
+                    EndOfTransmission = 0x04,
+                    Enquiry = 0x05,
+                    Acknowledge = 0x06,
+                    NegativeAcknowledge = 0x15,
                 }, new DataPort.DataPortSettings()
             {
                 Baudrate = 9600,
