@@ -79,8 +79,7 @@ namespace GaldaRex.Hardware.Devices
                 if (Client == null) return null;
 
                 parameter parameter = DefaultParameter;
-                response response = Client.send(ref parameter, print);
-                return response;
+                return Client.send(ref parameter, print);
                 }
             catch (Exception ex)
                 {
