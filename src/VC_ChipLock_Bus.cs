@@ -636,27 +636,27 @@ namespace GaldaRex.Hardware
                     AnsweredCommand = BusCommand.SetDisplayText;
                     break;
                 case BusCommand.Transponder:
-                    byte[] Data2;
-                    var T = BusModules.Where(bm => bm.ID == BusID).FirstOrDefault().Type;
-                    switch (T)
+                    byte[] TransponderData;
+                    var ModuleType = BusModules.Where(bm => bm.ID == BusID).FirstOrDefault().Type;
+                    switch (ModuleType)
                     {
                         case CAControllerTYPE.ChiplockAccessTiris:
-                            Data2 = new byte[9];
-                            Data2[0] = 0x02;
-                            Data.CopyTo(Data2, 1);
+                            TransponderData = new byte[9];
+                            TransponderData[0] = 0x02;
+                            Data.CopyTo(TransponderData, 1);
                             break;
                         case CAControllerTYPE.ChiplockAccessMifare:
-                            Data2 = new byte[8];
-                            Data2[0] = 0x01;
-                            Data.Take(7).ToArray().CopyTo(Data2, 1);
+                            TransponderData = new byte[8];
+                            TransponderData[0] = 0x01;
+                            Data.Take(7).ToArray().CopyTo(TransponderData, 1);
                             break;
                         default:
-                            Data2 = new byte[Data.Length + 1];
-                            Data2[0] = 0x00;
-                            Data.CopyTo(Data2,1);
+                            TransponderData = new byte[Data.Length + 1];
+                            TransponderData[0] = 0x00;
+                            Data.CopyTo(TransponderData,1);
                             break;
                     }
-                    DoBroadcastBusPacket(BusID, Opcode.Transponder, Data2);
+                    DoBroadcastBusPacket(BusID, Opcode.Transponder, TransponderData);
                     break;
                 case BusCommand.SetBusID:
                 case BusCommand.BusIDSet:
