@@ -14,6 +14,7 @@ using System.ServiceModel.Description;
 using System.Reflection;
 using System.IO;
 using GaldaRex.Hardware.Devices;
+using GaldaRex.Hardware.DeviceFunctions;
 using System.Media;
 using System.Net.Sockets;
 using Timer = System.Windows.Forms.Timer;
@@ -642,17 +643,17 @@ namespace GaldaRex.Hardware
                     {
                         case CAControllerTYPE.ChiplockAccessTiris:
                             TransponderData = new byte[9];
-                            TransponderData[0] = 0x02;
+                            TransponderData[0] = (byte)IdentificationReader.IdentificationReaderTypeEnum.TIRIS;
                             Data.CopyTo(TransponderData, 1);
                             break;
                         case CAControllerTYPE.ChiplockAccessMifare:
                             TransponderData = new byte[8];
-                            TransponderData[0] = 0x01;
+                            TransponderData[0] = (byte)IdentificationReader.IdentificationReaderTypeEnum.MIFARE;
                             Data.Take(7).ToArray().CopyTo(TransponderData, 1);
                             break;
                         default:
                             TransponderData = new byte[Data.Length + 1];
-                            TransponderData[0] = 0x00;
+                            TransponderData[0] = (byte)IdentificationReader.IdentificationReaderTypeEnum.Undefined;
                             Data.CopyTo(TransponderData,1);
                             break;
                     }
