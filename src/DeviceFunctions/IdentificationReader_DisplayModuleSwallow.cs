@@ -7,7 +7,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
 {
     public class IdentificationReader_DisplayModuleSwallow : IdentificationReader
     {
-        new enum EventEnum
+        enum EventEnum
         {
             BottomTransponderRead,
             BottomTransponderNotRead,
