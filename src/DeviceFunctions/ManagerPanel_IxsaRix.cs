@@ -54,11 +54,11 @@ namespace GaldaRex.Hardware.DeviceFunctions
 				int command = BitConverter.ToInt32(message, index);
 				int panelNumber = Convert.ToInt32(posText);
 				DebugLog.LogDebug($"ManPan: {posText} {tuText} cmd:{command}");
-				if (panelNumber > 0 && command == 12)
+				if (panelNumber > 0 && command == (int)ManagerPanelCommandEnum.ShortClick)
 				{
 					NotifyManagerPanelCommand(this, panelNumber, ManagerPanelCommandEnum.ShortClick);
 				}
-				if (panelNumber > 0 && command == 13)
+				if (panelNumber > 0 && command == (int)ManagerPanelCommandEnum.LongClick)
 				{
 					NotifyManagerPanelCommand(this, panelNumber, ManagerPanelCommandEnum.LongClick);
 				}
