@@ -22,7 +22,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
 			int offset = 0;
 			byte[] buffer = new byte[4 + posBytes.Length + 1 + tuBytes.Length + 1 + 4 + 2 + displayBytes.Length + 1];
 			buffer[offset++] = byte.MaxValue;
-			buffer[offset++] = 201;
+			buffer[offset++] = (byte)Opcode.ManagerCommand;
 			buffer[offset++] = 1;
 			buffer[offset++] = 1;
 			posBytes.CopyTo(buffer, offset);
@@ -45,7 +45,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
 		public override void HandleMessage(byte[] message)
 		{
-			if (message.Length >= 5 && message[0] == byte.MaxValue && message[1] == 201 && message[2] == 1 && message[3] == 1)
+			if (message.Length >= 5 && message[0] == byte.MaxValue && message[1] == (byte)Opcode.ManagerCommand && message[2] == 1 && message[3] == 1)
 			{
 				DebugLog.LogDebug($"Device: {base.Device.ConnectionString} received");
 				int index = 4;
