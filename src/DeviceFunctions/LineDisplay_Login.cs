@@ -73,13 +73,13 @@ namespace GaldaRex.Hardware.DeviceFunctions
             var RealText = text.PadRight(40);
             RealText = RealText.Substring(0, 20) + RealText.Substring(0, 20) + RealText.Substring(20, 20) + RealText.Substring(20, 20);
 
-            var responseData = GetBytes(RealText);
+            var textBytes = GetBytes(RealText);
 
-            var textdata = new byte[responseData.Length + 3];
+            var textdata = new byte[textBytes.Length + 3];
             textdata[0] = 0xff;
             textdata[1] = 0x0d;
-            textdata[2] = (byte)responseData.Length;
-            responseData.CopyTo(textdata, 3);
+            textdata[2] = (byte)textBytes.Length;
+            textBytes.CopyTo(textdata, 3);
 
 
             Device.Send(textdata);
