@@ -72,7 +72,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
         public IdentificationReader_DisplayModuleSwallow(Device parent, PosFunctionConfig.PosFunctionEnum posFunction, int index, bool simulation, IdentificationReader.IdentificationReaderTypeEnum type) : base(parent, posFunction, index, simulation, type)
         {
             HasSwallow = true;
-            _waitStateTimer.Tick += _stateTimer_Tick;
+            _waitStateTimer.Tick += _waitStateTimer_Tick;
             _waitStateTimer.Enabled = false;
         }
 
@@ -427,7 +427,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
         }
 
 
-        void _stateTimer_Tick(object sender, EventArgs e)
+        void _waitStateTimer_Tick(object sender, EventArgs e)
         { // no response within timerout
             _waitStateTimer.Enabled = false; // in handlEvent all sub operations will set _waitStateTimer.Enabled=false without issuing new command like 'change state'
             HandleEvent(EventEnum.StateTimeout);
