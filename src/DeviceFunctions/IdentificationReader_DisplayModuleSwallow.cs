@@ -115,7 +115,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
                     {
                         Number = number,
                         Type = IdentificationReaderTypeEnum.TIRIS
-                    }; ;
+                    };
 
                     HandleEvent(EventEnum.BottomTransponderRead);
                 }
