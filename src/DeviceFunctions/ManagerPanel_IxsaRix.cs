@@ -22,7 +22,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
 			int offset = 0;
 			byte[] buffer = new byte[4 + posBytes.Length + 1 + tuBytes.Length + 1 + 4 + 2 + displayBytes.Length + 1];
 			buffer[offset++] = byte.MaxValue;
-			buffer[offset++] = 201;
+			buffer[offset++] = (byte)Opcode.ManagerCommand;
 			buffer[offset++] = 1;
 			buffer[offset++] = 1;
 			posBytes.CopyTo(buffer, offset);
@@ -45,7 +45,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
 		public override void HandleMessage(byte[] message)
 		{
-			if (message.Length >= 5 && message[0] == byte.MaxValue && message[1] == 201 && message[2] == 1 && message[3] == 1)
+			if (message.Length >= 5 && message[0] == byte.MaxValue && message[1] == (byte)Opcode.ManagerCommand && message[2] == 1 && message[3] == 1)
 			{
 				DebugLog.LogDebug($"Device: {base.Device.ConnectionString} received");
 				int index = 4;
@@ -54,11 +54,11 @@ namespace GaldaRex.Hardware.DeviceFunctions
 				int command = BitConverter.ToInt32(message, index);
 				int panelNumber = Convert.ToInt32(posText);
 				DebugLog.LogDebug($"ManPan: {posText} {tuText} cmd:{command}");
-				if (panelNumber > 0 && command == 12)
+				if (panelNumber > 0 && command == (int)ManagerPanelCommandEnum.ShortClick)
 				{
 					NotifyManagerPanelCommand(this, panelNumber, ManagerPanelCommandEnum.ShortClick);
 				}
-				if (panelNumber > 0 && command == 13)
+				if (panelNumber > 0 && command == (int)ManagerPanelCommandEnum.LongClick)
 				{
 					NotifyManagerPanelCommand(this, panelNumber, ManagerPanelCommandEnum.LongClick);
 				}
