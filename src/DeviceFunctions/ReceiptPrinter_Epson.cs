@@ -19,7 +19,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
     {
       get
       {
-        return 40;
+        return DefaultWidth;
       }
     }
 

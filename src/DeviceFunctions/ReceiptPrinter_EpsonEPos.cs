@@ -29,7 +29,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
         {
             get
             {
-                return 40; //20: bij ingekort prokkelpapier
+                return DefaultWidth; //20: bij ingekort prokkelpapier
             }
         }
 
