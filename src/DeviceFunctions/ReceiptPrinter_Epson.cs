@@ -274,7 +274,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
       else if (type == Barcode.BarcodeType.EAN13) // Barcode Index 3
       {
         //Maak barcode 13 cijferig (ean13)
-        stringData = GetBytes(code.PadLeft(13, '0').ToString());
+        stringData = GetBytes(code.PadLeft(13, '0'));
       
         command.AddRange(new byte[] { 0x1d, 0x6B, _barcodeTypes[type]});
         command.AddRange(stringData);
@@ -413,7 +413,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
     /// </summary>
     protected void InitPrinter()
     {
-      Device.Send(new byte[] { (byte)(int)0x1B, (byte)(int)0x40 });
+      Device.Send(new byte[] { 0x1B, 0x40 });
 
       //1c. Selecteert een gedefinieerde code-pagina [WPC1252]
       Device.Send(new byte[] { 0x1b, 0x74, 16 });
@@ -429,14 +429,14 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
     protected void FeedNewLines(Int32 numberOfLines)
     {
-      Device.Send(new byte[] { (byte)(int)0x1B, (byte)(int)0x64, System.Convert.ToByte(numberOfLines) });
+      Device.Send(new byte[] { 0x1B, 0x64, System.Convert.ToByte(numberOfLines) });
     }
 
     protected void FinalizeReceipt()
     {
       this.FeedNewLines(5);
       // full cut
-      Device.Send(new byte[] { (byte)(int)0x1D, (byte)(int)0x56, (byte)(int)((char)1) });
+      Device.Send(new byte[] { 0x1D, 0x56, 1 });
     }
   }
 }
