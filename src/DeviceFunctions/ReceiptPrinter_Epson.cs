@@ -328,10 +328,10 @@ namespace GaldaRex.Hardware.DeviceFunctions
               else
               {
                 // split lines if longer than receipt width
-                var numChuncks = (Int32)Math.Ceiling((Double)lineString.Length / (Double)ReceiptWidth);
-                var chuncks = Enumerable.Range(0, numChuncks).Select(i => lineString.Substring(i * ReceiptWidth, (lineString.Length - i * ReceiptWidth) > ReceiptWidth ? ReceiptWidth : (lineString.Length - i * ReceiptWidth))).ToList();
+                var numChunks = (Int32)Math.Ceiling((Double)lineString.Length / (Double)ReceiptWidth);
+                var chunks = Enumerable.Range(0, numChunks).Select(i => lineString.Substring(i * ReceiptWidth, (lineString.Length - i * ReceiptWidth) > ReceiptWidth ? ReceiptWidth : (lineString.Length - i * ReceiptWidth))).ToList();
 
-                foreach (var chunk in chuncks)
+                foreach (var chunk in chunks)
                 {
                   PrintLine(chunk);
                   linesPrinted++;
