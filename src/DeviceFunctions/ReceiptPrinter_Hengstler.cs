@@ -329,12 +329,12 @@ namespace GaldaRex.Hardware.DeviceFunctions
             this.Device.Send(new byte[] { 0x1B, 0x40 });
         }
 
-        protected string ErrorMessage(byte ErrorCode)
+        protected string ErrorMessage(byte errorCode)
         {
             string result = string.Empty;
             for (Byte i = 0; i < 32; i++)
             {
-                if (((byte)ErrorCode & (1 << i)) != 0)
+                if ((errorCode & (1 << i)) != 0)
                     switch (i)
                     {
                         //0 printer ok
