@@ -72,8 +72,6 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
         public void Print(byte[] data, string filename)
         {
-            new MessageSerializer();
-
             string fileName = Path.Combine(FileSystemHelper.GetTempFolder("GaldaRex10"), filename);
 
             if (!Directory.Exists(Path.GetDirectoryName(fileName)))
