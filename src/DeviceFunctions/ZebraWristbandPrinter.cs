@@ -66,14 +66,14 @@ namespace GaldaRex.Hardware.DeviceFunctions
 			}
 
 			// Store the found ZebraPrinter objects
-			var zebrauUsbPrinters = Zebra.Sdk.Printer.Discovery.UsbDiscoverer.GetZebraUsbPrinters();
-			if (!zebrauUsbPrinters.Any())
+			var zebraUsbPrinters = Zebra.Sdk.Printer.Discovery.UsbDiscoverer.GetZebraUsbPrinters();
+			if (!zebraUsbPrinters.Any())
 			{
 				return;
 			}
 
 			// Select the first printer address
-			var zebraUsbPrinter = zebrauUsbPrinters.First();
+			var zebraUsbPrinter = zebraUsbPrinters.First();
 			this._connection = new Zebra.Sdk.Comm.UsbConnection(zebraUsbPrinter.Address);
 
 			// Open the connection
