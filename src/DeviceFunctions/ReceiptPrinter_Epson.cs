@@ -19,7 +19,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
     {
       get
       {
-        return 40;
+        return DefaultWidth;
       }
     }
 
@@ -274,7 +274,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
       else if (type == Barcode.BarcodeType.EAN13) // Barcode Index 3
       {
         //Maak barcode 13 cijferig (ean13)
-        stringData = GetBytes(code.PadLeft(13, '0').ToString());
+        stringData = GetBytes(code.PadLeft(13, '0'));
       
         command.AddRange(new byte[] { 0x1d, 0x6B, _barcodeTypes[type]});
         command.AddRange(stringData);
@@ -328,10 +328,10 @@ namespace GaldaRex.Hardware.DeviceFunctions
               else
               {
                 // split lines if longer than receipt width
-                var numChuncks = (Int32)Math.Ceiling((Double)lineString.Length / (Double)ReceiptWidth);
-                var chuncks = Enumerable.Range(0, numChuncks).Select(i => lineString.Substring(i * ReceiptWidth, (lineString.Length - i * ReceiptWidth) > ReceiptWidth ? ReceiptWidth : (lineString.Length - i * ReceiptWidth))).ToList();
+                var numChunks = (Int32)Math.Ceiling((Double)lineString.Length / (Double)ReceiptWidth);
+                var chunks = Enumerable.Range(0, numChunks).Select(i => lineString.Substring(i * ReceiptWidth, (lineString.Length - i * ReceiptWidth) > ReceiptWidth ? ReceiptWidth : (lineString.Length - i * ReceiptWidth))).ToList();
 
-                foreach (var chunk in chuncks)
+                foreach (var chunk in chunks)
                 {
                   PrintLine(chunk);
                   linesPrinted++;
@@ -413,7 +413,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
     /// </summary>
     protected void InitPrinter()
     {
-      Device.Send(new byte[] { (byte)(int)0x1B, (byte)(int)0x40 });
+      Device.Send(new byte[] { 0x1B, 0x40 });
 
       //1c. Selecteert een gedefinieerde code-pagina [WPC1252]
       Device.Send(new byte[] { 0x1b, 0x74, 16 });
@@ -429,14 +429,14 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
     protected void FeedNewLines(Int32 numberOfLines)
     {
-      Device.Send(new byte[] { (byte)(int)0x1B, (byte)(int)0x64, System.Convert.ToByte(numberOfLines) });
+      Device.Send(new byte[] { 0x1B, 0x64, System.Convert.ToByte(numberOfLines) });
     }
 
     protected void FinalizeReceipt()
     {
       this.FeedNewLines(5);
       // full cut
-      Device.Send(new byte[] { (byte)(int)0x1D, (byte)(int)0x56, (byte)(int)((char)1) });
+      Device.Send(new byte[] { 0x1D, 0x56, 1 });
     }
   }
 }
