@@ -40,7 +40,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
     public int DesiredHeight { get; set; }
     public double Ratio { get { return ((double)DesiredWidth / (double)DesiredHeight); } }
 
-    private Image OrignalImage;
+    private Image OriginalImage;
 
     public WebcamForm(Webcam webcam, String culture)
     {
@@ -177,9 +177,9 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
     private Image GetThumbNailBox()
     {
-      Image ScaledImage = OrignalImage;
+      Image ScaledImage = OriginalImage;
 
-      if (_selectionRect != Rectangle.Empty && OrignalImage.Height > 1 && OrignalImage.Width > 1)
+      if (_selectionRect != Rectangle.Empty && OriginalImage.Height > 1 && OriginalImage.Width > 1)
       {
 
         Rectangle cloneRect = new Rectangle(Convert.ToInt32(_selectionRect.Left * hRes),
@@ -199,7 +199,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
         g.Clear(Color.Transparent);
         g.ResetClip();
 
-        g.DrawImage(OrignalImage, 0, 0, cloneRect, GraphicsUnit.Pixel);
+        g.DrawImage(OriginalImage, 0, 0, cloneRect, GraphicsUnit.Pixel);
 
         MemoryStream ms = new MemoryStream();
         CroppedBitmap.Save(ms, ImageFormat.Jpeg);
@@ -342,12 +342,12 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
     private void ShowCapturedImage(Image SelectedImage)
     {
-      OrignalImage = SelectedImage;
+      OriginalImage = SelectedImage;
 
-      hRes = OrignalImage.Width * 1d / (pictureBoxCapturedImage.Width * 1d);
-      vRes = OrignalImage.Height * 1d / (pictureBoxCapturedImage.Height * 1d);
+      hRes = OriginalImage.Width * 1d / (pictureBoxCapturedImage.Width * 1d);
+      vRes = OriginalImage.Height * 1d / (pictureBoxCapturedImage.Height * 1d);
 
-      double imageRatio = ((double)OrignalImage.Width / (double)OrignalImage.Height) * 1d;
+      double imageRatio = ((double)OriginalImage.Width / (double)OriginalImage.Height) * 1d;
       double boxRatio = ((double)pictureBoxCapturedImage.Width / (double)pictureBoxCapturedImage.Height) * 1d;
 
       if (imageRatio != boxRatio)
@@ -359,8 +359,8 @@ namespace GaldaRex.Hardware.DeviceFunctions
       }
       else
       {
-        hRes = OrignalImage.Width / (double)pictureBoxCapturedImage.Width;
-        vRes = OrignalImage.Height / (double)pictureBoxCapturedImage.Height;
+        hRes = OriginalImage.Width / (double)pictureBoxCapturedImage.Width;
+        vRes = OriginalImage.Height / (double)pictureBoxCapturedImage.Height;
       }
             
       int h, w;
@@ -382,8 +382,8 @@ namespace GaldaRex.Hardware.DeviceFunctions
         pictureBoxCapturedImage.Height = SelectedImage.Height * w / SelectedImage.Width;
         pictureBoxCapturedImage.Top = (h - pictureBoxCapturedImage.Height) / 2;
       }
-      hRes = OrignalImage.Width / (double)pictureBoxCapturedImage.Width;
-      vRes = OrignalImage.Height / (double)pictureBoxCapturedImage.Height;
+      hRes = OriginalImage.Width / (double)pictureBoxCapturedImage.Width;
+      vRes = OriginalImage.Height / (double)pictureBoxCapturedImage.Height;
 
       pictureBoxCapturedImage.SizeMode = PictureBoxSizeMode.StretchImage;
       if (SelectedImage.Height > h || SelectedImage.Width > w)
