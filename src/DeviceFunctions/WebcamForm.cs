@@ -113,7 +113,6 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
     private void pictureBoxCapturedImage_MouseMove(object sender, MouseEventArgs e)
     {
-      var pictureBox = (PictureBox)sender;
       if (_selectionActive)
       {
         _selectionRect.Size = new Size(e.Location.X - _selectionRect.X, e.Location.Y - _selectionRect.Y);
@@ -344,11 +343,11 @@ namespace GaldaRex.Hardware.DeviceFunctions
     {
       OriginalImage = SelectedImage;
 
-      hRes = OriginalImage.Width * 1d / (pictureBoxCapturedImage.Width * 1d);
-      vRes = OriginalImage.Height * 1d / (pictureBoxCapturedImage.Height * 1d);
+      hRes = OriginalImage.Width * 1d / pictureBoxCapturedImage.Width;
+      vRes = OriginalImage.Height * 1d / pictureBoxCapturedImage.Height;
 
-      double imageRatio = ((double)OriginalImage.Width / (double)OriginalImage.Height) * 1d;
-      double boxRatio = ((double)pictureBoxCapturedImage.Width / (double)pictureBoxCapturedImage.Height) * 1d;
+      double imageRatio = (double)OriginalImage.Width / (double)OriginalImage.Height;
+      double boxRatio = (double)pictureBoxCapturedImage.Width / (double)pictureBoxCapturedImage.Height;
 
       if (imageRatio != boxRatio)
       {
