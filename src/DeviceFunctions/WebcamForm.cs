@@ -351,9 +351,9 @@ namespace GaldaRex.Hardware.DeviceFunctions
 
       if (imageRatio != boxRatio)
       {
-        double newRatio2 = Math.Log(imageRatio, boxRatio);
-        hRes = newRatio2;
-        vRes = newRatio2;
+        double scale = Math.Log(imageRatio, boxRatio);
+        hRes = scale;
+        vRes = scale;
 
       }
       else
