@@ -328,7 +328,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
                     break;
             }
 
-            Device.Send(new Byte[] { (byte)signalByte });
+            Device.Send(new Byte[] { signalByte });
         }
 
         private void SendPaymentRequest()
