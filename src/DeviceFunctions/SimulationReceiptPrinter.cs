@@ -14,7 +14,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
     {
         ReceiptPrinterSimControl _simControl;
 
-        public override int ReceiptWidth { get { return 40; } }
+        public override int ReceiptWidth { get { return DefaultWidth; } }
 
         ThreadTimer _timer = new ThreadTimer { Interval = 2 * 60 * 1000 };
 
