@@ -30,7 +30,7 @@ namespace GaldaRex.Hardware.DeviceFunctions.SimulationControls
 
             NumberOfColumns = numberOfColumns;
 
-            comboBoxPrintResult.Items.AddRange(Enum.GetNames(typeof(ReceiptPrinter.ReceiptPrintResultEnum)).Select(x => x).ToArray());
+            comboBoxPrintResult.Items.AddRange(Enum.GetNames(typeof(ReceiptPrinter.ReceiptPrintResultEnum)));
 
             for (int j = 0; j < request.NumberOfPrints; j++)
             {
