@@ -203,7 +203,7 @@ namespace GaldaRex.Hardware
                 return count;
             }
 
-            DeviceFunctionAttribute deviceFunctionAttribute = Attribute.GetCustomAttributes(_dictionaryDeviceTypes[deviceType], typeof(DeviceFunctionAttribute)).ToList().Where(x => (x as DeviceFunctionAttribute).DeviceFunction == deviceFunction).FirstOrDefault() as DeviceFunctionAttribute; ;
+            DeviceFunctionAttribute deviceFunctionAttribute = Attribute.GetCustomAttributes(_dictionaryDeviceTypes[deviceType], typeof(DeviceFunctionAttribute)).Where(x => (x as DeviceFunctionAttribute).DeviceFunction == deviceFunction).FirstOrDefault() as DeviceFunctionAttribute;
             if (deviceFunctionAttribute != null)
             {
                 count = deviceFunctionAttribute.IndexCount;
