@@ -47,8 +47,8 @@ namespace GaldaRex.Hardware.Devices.DeviceProtocols
                 if (this.ReceiveBuffer.Count > this.LengthIndex)
                 {
                     int length = this.ReceiveBuffer[this.LengthIndex];
-                    int checkSum = 1;
-                    if (this.ReceiveBuffer.Count() >= length + this.LengthIndex + 1 + checkSum)
+                    int checkSumLength = 1;
+                    if (this.ReceiveBuffer.Count() >= length + this.LengthIndex + 1 + checkSumLength)
                     {
                         commands.Add(this.ReceiveBuffer.ToArray());
                         this.ClearReceiveBuffer();
