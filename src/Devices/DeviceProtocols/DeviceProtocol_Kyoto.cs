@@ -10,7 +10,7 @@ namespace GaldaRex.Hardware.Devices.DeviceProtocols
         #region Protocol specific
 
         private byte _stopByte = 0x0D; //13
-        private byte _statusDelimeter = 0x23; //35
+        private byte _statusDelimiter = 0x23; //35
 
         private bool _isReceiving;
 
@@ -34,7 +34,7 @@ namespace GaldaRex.Hardware.Devices.DeviceProtocols
 
             foreach (byte b in data)
             {
-                if (b == this._statusDelimeter && !this._isReceiving)
+                if (b == this._statusDelimiter && !this._isReceiving)
                 {
                     this._isReceiving = true;
                     ClearReceiveBuffer();
