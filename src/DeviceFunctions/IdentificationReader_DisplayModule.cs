@@ -23,8 +23,7 @@ namespace GaldaRex.Hardware.DeviceFunctions
                     {
                         number += e[i + 2].ToString("X").PadLeft(2, '0');
                     }
-                    var type = IdentificationReader.IdentificationReaderTypeEnum.Undefined;
-                    this.NotifyIdentificationRead(this, number, type);
+                    this.NotifyIdentificationRead(this, number, IdentificationReaderTypeEnum.Undefined);
                     Device.Send(new Byte[] { 255, 0x03 });
                 }
 
