@@ -1,6 +1,0 @@
-namespace GaldaRex.Model.Messages
-{
-    public class MessageSerializer
-    {
-    }
-}
